@@ -119,18 +119,14 @@ namespace GARSATO.CoDesign
                     return "";
                 }
 
-                // Message read mode makes IsMessageComplete meaningful, so ReadMessage can read
-                // one whole reply.
-                pipeClient.ReadMode = PipeTransmissionMode.Message;
-
-                // The loop runs only once: it writes the question, waits for the server to read
-                // it, then reads one reply.
+                // The loop runs only once: it writes the question, flushes it, then reads one
+                // reply.
                 while (true)
                 {
                     // 发送数据到服务端
                     byte[] question_bytes = Encoding.UTF8.GetBytes(question);
                     pipeClient.Write(question_bytes, 0, question_bytes.Length);
-                    pipeClient.WaitForPipeDrain();
+                    pipeClient.Flush();
 
                     // 读取服务端发来的数据
                     input = Encoding.UTF8.GetString(ReadMessage(pipeClient));
@@ -149,8 +145,8 @@ namespace GARSATO.CoDesign
         }
 
         /// <summary>
-        /// Reads in 4096-byte chunks until the end of the current pipe message; a reply longer than
-        /// the buffer is joined in order.
+        /// Reads in 4096-byte chunks until the server closes its end after its one reply; a reply
+        /// longer than the buffer is joined in order.
         /// </summary>
         byte[] ReadMessage(PipeStream s)
         {
@@ -158,11 +154,11 @@ namespace GARSATO.CoDesign
 
             byte[] buffer = new byte[0x1000];
 
-            do
+            int count;
+            while ((count = s.Read(buffer, 0, buffer.Length)) > 0)
             {
-                ms.Write(buffer, 0, s.Read(buffer, 0, buffer.Length));
+                ms.Write(buffer, 0, count);
             }
-            while (!s.IsMessageComplete);
 
             return ms.ToArray();
         }

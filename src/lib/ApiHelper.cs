@@ -15,6 +15,30 @@ using System.Drawing.Imaging;
 
 namespace GARSATO.CoDesign.lib
 {
+    /// <summary>
+    /// Posts form fields to the web service (ServiceHost + path) with the signed-in user's token
+    /// and gives back the reply text. The request runs on a pool thread, so callers may wait on
+    /// .Result from the UI thread.
+    /// </summary>
+    public class ApiHelper
+    {
+        public System.Threading.Tasks.Task<string> Post(string path, Dictionary<string, string> fields)
+        {
+            string token = UserHelper.GetUserToken();
+            return System.Threading.Tasks.Task.Run(() =>
+            {
+                var client = new RestClient(config.Instance().ServiceHost);
+                var request = new RestRequest(path, Method.POST);
+                request.AddHeader("token", token);
+                foreach (var field in fields)
+                {
+                    request.AddParameter(field.Key, field.Value ?? "");
+                }
+                return client.Execute(request).Content;
+            });
+        }
+    }
+
     public class FileHelper
     {
 

@@ -83,9 +83,9 @@ namespace GARSATO.CoDesign.lib
 
         internal async Task<FtpStatus> Download(string filepath, string localpath , System.Threading.CancellationTokenSource cts, IProgress<FtpProgress> progress)
         {
-            // Resume keeps an existing partial local file and continues it rather than starting
+            // Append keeps an existing partial local file and continues it rather than starting
             // again.
-            var r = await client.DownloadFileAsync(localpath, filepath, FtpLocalExists.Resume, FtpVerify.None, progress, cts.Token);
+            var r = await client.DownloadFileAsync(localpath, filepath, FtpLocalExists.Append, FtpVerify.None, progress, cts.Token);
             return r;
         }
 
@@ -93,13 +93,13 @@ namespace GARSATO.CoDesign.lib
         {
             // Like the single-file overload, existing local files are resumed, and cancellation
             // goes through cts.Token.
-            var r = await client.DownloadFilesAsync(localpath, files, FtpLocalExists.Resume, FtpVerify.None, FtpError.None, cts.Token, progress);
+            var r = await client.DownloadFilesAsync(localpath, files, FtpLocalExists.Append, FtpVerify.None, FtpError.None, cts.Token, progress);
             return r;
         }
 
         internal async void Download(List<string> files, string localpath, Action action)
         {
-            int r = await client.DownloadFilesAsync(localpath, files, FtpLocalExists.Resume, FtpVerify.None, FtpError.None);
+            int r = await client.DownloadFilesAsync(localpath, files, FtpLocalExists.Append, FtpVerify.None, FtpError.None);
             action?.Invoke();
         }
 

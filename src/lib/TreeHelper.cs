@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Valve3Work3.lib;
 
 namespace GARSATO.CoDesign.lib
 {
