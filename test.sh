@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# Builds everything and runs all the tests against the local servers.
+set -e
+cd "$(dirname "$0")"
+dotnet build GARSATO.CoDesign.slnx -nologo -v q
+source stubs/servers.sh
+runner=$(find "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3" -name xunit.console.exe -path '*net48*' | head -1)
+mono "$runner" tests/bin/Debug/net48/GARSATO.CoDesign.Tests.dll -noshadow -parallel none "$@"
