@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices.Core;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using GARSATO.CoDesign.lib;
@@ -44,6 +45,7 @@ namespace GARSATO.CoDesign.forms
             this.Point3 = point2;
             InitializeComponent();
             bindColor();
+            comboBox2.Items.AddRange(FileHelper.GetFIleMarkContents());
         }
         private void btn_ok_Click(object sender, EventArgs e)
         {
@@ -121,6 +123,9 @@ namespace GARSATO.CoDesign.forms
                 // The editor is used from here on with no null check, although it is only set when
                 // a document is active.
                 ed.UpdateScreen();
+                // Fewer than 2 points (the line mark) make no outline, so only the leader is drawn.
+                if (Points.Count >= 2)
+                {
                 Polyline poly = new Polyline();
                 for (int i = 0; i < Points.Count; i++)
                 {
@@ -164,6 +169,7 @@ namespace GARSATO.CoDesign.forms
                 // The source polyline is colored as well, so it carries the chosen color even if
                 // REVCLOUD did not convert it.
                 poly.Color = Autodesk.AutoCAD.Colors.Color.FromColor(selectColor);
+                }
                 //第一个点为Points中距离点击点最近的点
                 Autodesk.AutoCAD.Geometry.Point3d firstPoint = Points.OrderBy(p => Math.Pow(this.Point3.X - p.X, 2) + Math.Pow(this.Point3.Y - p.Y, 2)).FirstOrDefault();
                 using (MLeader mleader = new MLeader())
@@ -394,7 +400,7 @@ namespace GARSATO.CoDesign.forms
 
         private void comboBox2_SelectedIndexChanged(object sender, EventArgs e)
         {
-
+            txt_content.Text = comboBox2.SelectedItem as string;
         }
 
         private void pnl_color_MouseClick(object sender, MouseEventArgs e)

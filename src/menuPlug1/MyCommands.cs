@@ -269,6 +269,39 @@ namespace menuPlug1
             GARSATO.CoDesign.lib.DwgHelper.SaveRemark();
         }
 
+        // 撤销批阅
+        [CommandMethod("esmisRemarkCancel")]
+        public void esmisRemarkCancel()
+        {
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            Database db = doc.Database;
+            // Like SignClear for the sign layer: every entity on the remark layer in any layout is erased.
+            using (doc.LockDocument())
+            {
+                using (Transaction tr = db.TransactionManager.StartTransaction())
+                {
+                    BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+                    foreach (ObjectId id in bt)
+                    {
+                        BlockTableRecord btr = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
+                        if (btr.IsLayout)
+                        {
+                            foreach (ObjectId entId in btr)
+                            {
+                                Entity ent = (Entity)tr.GetObject(entId, OpenMode.ForWrite);
+                                if (ent.Layer.Equals(GARSATO.CoDesign.lib.config.RemarkLayerName, StringComparison.CurrentCultureIgnoreCase))
+                                {
+                                    ent.Erase();
+                                }
+                            }
+                        }
+                    }
+                    tr.Commit();
+                }
+            }
+            doc.Editor.UpdateScreen();
+        }
+
         [CommandMethod("esmis", "ESMISDEBUG", "ESMISDEBUG", CommandFlags.Modal)]
         public void esmis()
         {
