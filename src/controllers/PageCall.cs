@@ -23,43 +23,9 @@ namespace GARSATO.CoDesign.controllers
         /// </summary>
         internal static string PageAddress(string path)
         {
-            string host = config.Instance().WebHost ?? "";
-            if (host.EndsWith("/") && path.StartsWith("/"))
-            {
-                host = host.TrimEnd('/');
-            }
-            return AddUser(host + path);
-        }
-
-        /// <summary>
-        /// Address of a page shown in the details palette. A path without a host is taken from the
-        /// web service; the user's id and token are added only to the web service's own pages, and
-        /// only when the address does not carry a token yet.
-        /// </summary>
-        internal static string DetailsAddress(string url)
-        {
-            if (string.IsNullOrEmpty(url))
-            {
-                return url;
-            }
-            string host = (config.Instance().WebHost ?? "").TrimEnd('/');
-            if (!url.Contains("://"))
-            {
-                url = host + (url.StartsWith("/") ? "" : "/") + url;
-            }
-            if (host != "" && url.StartsWith(host, StringComparison.OrdinalIgnoreCase)
-                && url.IndexOf("token=", StringComparison.OrdinalIgnoreCase) < 0)
-            {
-                url = AddUser(url);
-            }
-            return url;
-        }
-
-        private static string AddUser(string url)
-        {
-            return url + (url.Contains("?") ? "&" : "?")
-                + "userId=" + Uri.EscapeDataString(UserHelper.GetUserId() ?? "")
-                + "&token=" + Uri.EscapeDataString(UserHelper.GetUserToken() ?? "");
+            return config.Instance().WebHost + path
+                + "?userId=" + Uri.EscapeDataString(UserHelper.GetUserId())
+                + "&token=" + Uri.EscapeDataString(UserHelper.GetUserToken());
         }
 
         /// <summary>Runs the call on the control's UI thread and waits for it.</summary>
@@ -83,19 +49,6 @@ namespace GARSATO.CoDesign.controllers
                 return (T)control.Invoke(func);
             }
             return func();
-        }
-
-        /// <summary>
-        /// Escapes a value for a single-quoted JavaScript string: backslashes first, then quotes and
-        /// line breaks, so a'b becomes a\'b.
-        /// </summary>
-        internal static string EscapeJs(string value)
-        {
-            if (value == null)
-            {
-                return "";
-            }
-            return value.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "\\r").Replace("\n", "\\n");
         }
     }
 }

@@ -22,24 +22,12 @@ namespace GARSATO.CoDesign.controllers
 
         private void btn_test_Click(object sender, EventArgs e)
         {
-            Run(DwgHelper.test);
+            DwgHelper.test();
         }
 
         private void btn_test2_Click(object sender, EventArgs e)
         {
-            Run(DwgHelper.test2);
-        }
-
-        private void Run(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, "", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
+            DwgHelper.test2();
         }
 
         protected override void Dispose(bool disposing)

@@ -125,7 +125,7 @@ namespace GARSATO.CoDesign.controllers
         /// <summary>Reloads the children of a node in the tree page.</summary>
         public void fnRefresh(string parentId, int nodetype, int typeid)
         {
-            RunJs("fnRefresh('" + PageCall.EscapeJs(parentId) + "'," + nodetype + "," + typeid + ");");
+            RunJs("fnRefresh('" + parentId + "'," + nodetype + "," + typeid + ");");
         }
 
         /// <summary>Reloads the menu's node: the dictionary holds its "id", "nodetype" and "typeid".</summary>
@@ -137,7 +137,7 @@ namespace GARSATO.CoDesign.controllers
         /// <summary>Reloads a directory node in the tree page.</summary>
         public void fnRefreshDir(string id, int nodetype, int typeid)
         {
-            RunJs("fnRefreshDir('" + PageCall.EscapeJs(id) + "'," + nodetype + "," + typeid + ");");
+            RunJs("fnRefreshDir('" + id + "'," + nodetype + "," + typeid + ");");
         }
 
         /// <summary>

@@ -27,13 +27,10 @@ namespace GARSATO.CoDesign.controllers
             browser.JavascriptObjectRepository.Register(PageCall.ObjectName, new RighterPage(this), true);
         }
 
-        /// <summary>
-        /// Loads an address in the panel. A path is taken from the web service, whose pages also get
-        /// the signed-in user's id and token.
-        /// </summary>
+        /// <summary>Loads an address in the panel.</summary>
         public void Href(string url)
         {
-            browser.Load(PageCall.DetailsAddress(url));
+            browser.Load(url);
         }
 
         protected override void Dispose(bool disposing)
@@ -122,30 +119,13 @@ namespace GARSATO.CoDesign.controllers
         /// <summary>A task's form is done: the task panel shows its page again.</summary>
         public void TaskDone()
         {
-            task panel = owner.TaskPanel;
-            if (panel != null)
-            {
-                PageCall.OnUiThread(panel, panel.Reload);
-            }
+            PageCall.OnUiThread(owner.TaskPanel, owner.TaskPanel.Reload);
         }
 
-        /// <summary>
-        /// Signing opens drawings and dialogs, so it runs on the UI thread; a failure is answered as
-        /// its message instead of reaching the page as an exception.
-        /// </summary>
+        /// <summary>Signing opens drawings and dialogs, so it runs on the UI thread.</summary>
         private string Run(Func<string> sign)
         {
-            return PageCall.OnUiThread(owner, () =>
-            {
-                try
-                {
-                    return sign() ?? "";
-                }
-                catch (Exception e)
-                {
-                    return e.Message;
-                }
-            });
+            return PageCall.OnUiThread(owner, sign);
         }
     }
 }

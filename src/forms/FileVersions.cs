@@ -111,15 +111,6 @@ namespace GARSATO.CoDesign.forms
                     Directory.CreateDirectory(temp);
                 }
                 string localPath = temp + jo["detail"]["GuidName"].ToString();
-                // The server's GuidName must name a file inside the temp folder, as for the marks
-                // OpenDwgRemark downloads.
-                string tempRoot = Path.GetFullPath(temp);
-                string localFull = Path.GetFullPath(localPath);
-                if (!localFull.StartsWith(tempRoot, StringComparison.OrdinalIgnoreCase) || localFull.Length <= tempRoot.Length)
-                {
-                    MessageBox.Show("文件路径无效。", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    return;
-                }
                 new FtpHelper().Download(ftppath, localPath);
                 DwgHelper.OpenDwgRemark(FileId, year, version, localPath);
                 Close();

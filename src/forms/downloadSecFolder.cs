@@ -101,11 +101,6 @@ namespace GARSATO.CoDesign.forms
             {
                 string guidPath = Folder + f["GuidName"].ToString();
                 string namePath = Folder + f["FileName"].ToString();
-                if (!inFolder(guidPath) || !inFolder(namePath) || !File.Exists(guidPath)
-                    || string.Equals(Path.GetFullPath(guidPath), Path.GetFullPath(namePath), StringComparison.OrdinalIgnoreCase))
-                {
-                    continue;
-                }
                 if (File.Exists(namePath))
                 {
                     File.Delete(namePath);
@@ -115,16 +110,6 @@ namespace GARSATO.CoDesign.forms
             progressBar1.Value = 100;
             MessageBox.Show("下载完成");
             Close();
-        }
-
-        /// <summary>
-        /// True when the path, named by the server, resolves to a file inside Folder.
-        /// </summary>
-        private bool inFolder(string path)
-        {
-            string root = Path.GetFullPath(Folder);
-            string full = Path.GetFullPath(path);
-            return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) && full.Length > root.Length;
         }
 
         private void btn_cancle_Click(object sender, EventArgs e)
