@@ -58,7 +58,7 @@ namespace CefSharp.WinForms
         {
             base.OnPaint(e);
             TextRenderer.DrawText(e.Graphics, address ?? "", Font, ClientRectangle, ForeColor,
-                TextFormatFlags.Left | TextFormatFlags.Top | TextFormatFlags.WordBreak);
+                TextFormatFlags.Left | TextFormatFlags.Top | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
         }
     }
 }
