@@ -752,10 +752,12 @@ namespace GARSATO.CoDesign.lib
             if (res["state"].ToString() == "1")
             { //成功
                 JToken[] arr = res["marks"].ToArray();
-                FtpHelper ftp = new FtpHelper();
 
                 foreach (var item in arr)
                 {
+                    // One client a mark: the downloads run at the same time, and one FTP client
+                    // carries one transfer at a time.
+                    FtpHelper ftp = new FtpHelper();
                     string remotePath = item["FilePath"].ToString();
                     string tempRoot = Path.GetFullPath(tempFolder);
                     string localname = Path.GetFullPath(Path.Combine(tempFolder, item["GuidName"].ToString()));
