@@ -70,7 +70,7 @@ namespace GARSATO.CoDesign.lib
                     {
                         // Matches on menuId, not on the LiteDB Id, so one server menu maps to at
                         // most one local record when menuIds are unique.
-                        var mu = cols.Where(m => m.menuId == menu.menuId).FirstOrDefault();
+                        var mu = col.Query().Where(m => m.menuId == menu.menuId).FirstOrDefault();
                         if (mu != null)
                         {
                             mu.groupId = menu.groupId;
@@ -125,7 +125,7 @@ namespace GARSATO.CoDesign.lib
                 {
                     foreach (config_MenuGroup g in groupsupdate)
                     {
-                        var gu = cols.Where(m => m.GroupId == g.GroupId).FirstOrDefault();
+                        var gu = col.Query().Where(m => m.GroupId == g.GroupId).FirstOrDefault();
                         if (gu != null)
                         {
                             gu.GroupName = g.GroupName;
