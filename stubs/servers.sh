@@ -13,6 +13,7 @@ if [ -z "$DISPLAY" ]; then
   Xvfb :99 -screen 0 1600x1000x24 >/dev/null 2>&1 &
   PIDS="$PIDS $!"
   export DISPLAY=:99
+  for i in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.2; done
 fi
 export MONO_IOMAP=all
 for port in 2121 18080; do
