@@ -88,12 +88,17 @@ namespace GARSATO.CoDesign.Tests
                 Thread.Sleep(100);
                 box = WaitForm<Form>(null);
             }
-            return Host.Invoke(() =>
+            string message = Host.Invoke(() =>
             {
                 string text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
                 box.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
                 return text;
             });
+            // Mono never disposes a message box, and the host's main window owns it: left to the
+            // finalizer at unload, it lays out the main window again and the run ends without results.
+            Until(() => Host.Invoke(() => !box.Visible));
+            Host.Invoke(() => box.Dispose());
+            return message;
         }
 
         /// <summary>Finds a control of the form by name, anywhere in it.</summary>

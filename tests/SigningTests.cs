@@ -1,0 +1,188 @@
+using AcadHost;
+using Autodesk.AutoCAD.DatabaseServices;
+using CefSharp.WinForms;
+using FluentFTP;
+using GARSATO.CoDesign.controllers;
+using GARSATO.CoDesign.forms;
+using GARSATO.CoDesign.lib;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
+
+namespace GARSATO.CoDesign.Tests
+{
+    /// <summary>Job 11: the details page hands signing work to the plug-in (RighterPage). Each test
+    /// signs its own copy of file 11's newest drawing, published in a directory of its own under dir 1.</summary>
+    public class SigningTests
+    {
+        static int dirId;
+
+        /// <summary>The details page's object; the page is shown, so its calls reach the UI thread.</summary>
+        static RighterPage Page
+        {
+            get
+            {
+                Host.Invoke(() => Plugin.Palette("详情").Visible = true);
+                return (RighterPage)Plugin.Find<ChromiumWebBrowser>(Plugin.Control<righter>("详情", "详细信息"), "browser")
+                    .JavascriptObjectRepository.GetBoundObject("CoDesign");
+            }
+        }
+
+        static string Paras(int fileId) => "{$FileID|" + fileId + "$}{$FileVer|2147483647$}";
+
+        static JObject Post(string path, Dictionary<string, string> fields)
+            => JObject.Parse(new ApiHelper().Post(path, fields).Result);
+
+        /// <summary>One FTP call; async, as FluentFTP's blocking reads race with Mono's socket
+        /// callbacks (a rare "Safe handle has been closed" crash).</summary>
+        static async Task<T> Ftp<T>(Func<FtpClient, Task<T>> call)
+        {
+            config c = config.Instance();
+            using (var client = new FtpClient(c.FtpHost, c.FtpPort, c.FtpUser, c.FtpPassword))
+            {
+                await client.ConnectAsync();
+                T result = await call(client);
+                await client.DisconnectAsync();
+                return result;
+            }
+        }
+
+        /// <summary>Publishes a copy of the seed drawing with the "{设计}" and "{审核}" placeholders on
+        /// layer SIGN: FTP upload, then /file/UploadFiles. Gives back the file id and its FTP path.</summary>
+        static async Task<(int id, string ftp)> Publish(string name)
+        {
+            Plugin.Start();
+            if (dirId == 0)
+            {
+                dirId = (int)Post("/Project/createDir", new Dictionary<string, string> { ["nodetype"] = "3", ["id"] = "1",
+                    ["dirname"] = "签名测试" + Guid.NewGuid().ToString("N").Substring(0, 6) })["dirId"];
+            }
+            string guid = Guid.NewGuid() + ".dwg", ftp = "/P1/W111/u1001/" + guid;
+            string seed = Path.Combine(Plugin.Dir, "../../../../stubs/webservice/data/files/70282a28-a8bb-40d3-83a1-8ab92e5b5a1f.dwg");
+            await Ftp(client => client.UploadAsync(File.ReadAllBytes(seed), ftp, FtpRemoteExists.Overwrite, true));
+            var files = new { f = new { filename = name, guidname = guid, ftppath = ftp } };
+            JObject reply = Post("/file/UploadFiles", new Dictionary<string, string>
+                { ["dirId"] = dirId.ToString(), ["files"] = JsonConvert.SerializeObject(files) });
+            return ((int)reply["files"][0]["FileId"], ftp);
+        }
+
+        /// <summary>The drawing on the FTP server (the stand-in's drawings are JSON).</summary>
+        static async Task<JObject> Drawing(string ftp)
+            => JObject.Parse(System.Text.Encoding.UTF8.GetString(await Ftp(client => client.DownloadAsync(ftp, CancellationToken.None))));
+
+        static IEnumerable<JToken> ModelSpace(JObject drawing, string type, string layer)
+            => drawing["blocks"].First(b => (string)b["name"] == "*Model_Space")["entities"]
+                .Where(e => (string)e["type"] == type && (string)e["layer"] == layer);
+
+        /// <summary>Signature block references in the open drawing.</summary>
+        static int Signatures() => Host.Invoke(() =>
+        {
+            Database db = AcApp.DocumentManager.MdiActiveDocument.Database;
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))
+                    [BlockTableRecord.ModelSpace], OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead))
+                    .Count(o => o is BlockReference r && r.Layer == "SIGNBLOCK");
+            }
+        });
+
+        /// <summary>Insert, then the two corners of the signature's box.</summary>
+        static void Insert(dwgHandSign form)
+        {
+            Host.Answer("150,25", "170,15");
+            Plugin.Click(form, "btn_insert");
+        }
+
+        [Fact]
+        public void GetParasReadsKeyValuePairs()
+        {
+            Assert.Equal(new Dictionary<string, string> { ["a"] = "4", ["b"] = "", ["c"] = "2", ["d"] = "x y" },
+                ParaHelper.GetParas("{$a|1$}{$b$}{$c|2|3$}{$a|4$}$d|x y}"));
+        }
+
+        [Fact]
+        public async Task FileAutoSignInsertsTheSignersDrawingsAtTheirPlaceholders()
+        {
+            var (id, ftp) = await Publish("自动签名.dwg");
+
+            string msg = Page.FileAutoSign(Paras(id) + "{$SignRoleUser|设计@u1001#审核@u1002$}", "");
+
+            Assert.Equal("自动签名.dwg", msg);
+            JObject drawing = await Drawing(ftp);
+            Assert.All(ModelSpace(drawing, "DBText", "SIGN"), t => Assert.Equal("", (string)t["text"]));
+            Assert.Equal(new[] { "设计_u1001 152,19", "审核_u1002 152,4" }, ModelSpace(drawing, "BlockReference", "0")
+                .Select(r => (string)r["block"] + " " + r["position"][0] + "," + r["position"][1]));
+            Assert.Contains(drawing["blocks"].First(b => (string)b["name"] == "审核_u1002")["entities"],
+                e => (string)e["text"] == "李工");
+        }
+
+        /// <summary>A signing with no signers is answered with its reason; the drawing stays unsigned.</summary>
+        [Fact]
+        public async Task FileAutoSignWithoutSignersLeavesTheDrawing()
+        {
+            string name = "未签名" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".dwg";
+            var (id, ftp) = await Publish(name);
+
+            Assert.Equal("没有指定签名人员", Page.FileAutoSign(Paras(id) + "{$SignRoleUser|$}", ""));
+            Assert.Equal(new[] { "{设计}", "{审核}" }, ModelSpace(await Drawing(ftp), "DBText", "SIGN").Select(t => (string)t["text"]));
+        }
+
+        [Fact]
+        public async Task FileHandSignInsertsBacksClearsAndSaves()
+        {
+            var (id, ftp) = await Publish("手动签名.dwg");
+            Assert.Equal("", Page.FileHandSign(Paras(id)));
+            dwgHandSign form = Plugin.WaitForm<dwgHandSign>();
+
+            Insert(form);
+            Assert.Equal(1, Signatures());
+            Plugin.Click(form, "btn_back");
+            Assert.Equal(0, Signatures());
+            Insert(form);
+            Insert(form);
+            Plugin.Click(form, "btn_clear");
+            Assert.Equal(0, Signatures());
+            Insert(form);
+            Plugin.Click(form, "btn_save");
+
+            Assert.Equal("签名保存成功", Plugin.AnswerMessage());
+            Assert.Equal(new[] { "u1001" }, ModelSpace(await Drawing(ftp), "BlockReference", "SIGNBLOCK").Select(r => (string)r["block"]));
+        }
+
+        [Fact]
+        public async Task FileHandSignCloseAsksAndDropsTheSignatures()
+        {
+            var (id, ftp) = await Publish("放弃签名.dwg");
+            Assert.Equal("", Page.FileHandSign(Paras(id)));
+            dwgHandSign form = Plugin.WaitForm<dwgHandSign>();
+            Insert(form);
+            string path = Host.Invoke(() => AcApp.DocumentManager.MdiActiveDocument.Database.Filename);
+
+            var closing = Plugin.Later(() => Plugin.Click(form, "btn_close"));
+            Assert.Equal("放弃之前的签名操作？", Plugin.AnswerMessage("Yes"));
+            await closing;
+
+            Assert.True(Host.Invoke(() => form.IsDisposed));
+            Assert.DoesNotContain(Host.Invoke(() => AcApp.DocumentManager.Select(d => d.Database.Filename).ToList()), f => f == path);
+            Assert.Empty(ModelSpace(await Drawing(ftp), "BlockReference", "SIGNBLOCK"));
+        }
+
+        [Theory]
+        [InlineData("设计,审核", "SIGN", "")]
+        [InlineData("设计,校对,批准", "SIGN", "指定签名图层不存在校对,批准,标记")]
+        [InlineData("设计", "图签", "指定签名图层不存在")]
+        public async Task FileCheckSignConfigNamesTheMissingPlaceholders(string roles, string layer, string expected)
+        {
+            var (id, _) = await Publish("签名检查" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".dwg");
+            Assert.Equal(expected, Page.FileCheckSignConfig(Paras(id) + "{$SignRole|" + roles + "$}{$SignLayerName|" + layer + "$}"));
+        }
+    }
+}
