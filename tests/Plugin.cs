@@ -18,7 +18,7 @@ namespace GARSATO.CoDesign.Tests
     /// </summary>
     public static class Plugin
     {
-        public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
         /// <summary>What the plug-in opened with the shell (a fake xdg-open logs its argument here).</summary>
         public static readonly string ShellLog = Path.Combine(Dir, "shell.log");
         static bool started;

@@ -20,7 +20,7 @@ namespace LoginStub
             bool refuse = args.Contains("--refuse");
             bool once = args.Contains("--once");
             BsonDocument user = JsonSerializer.Deserialize(
-                File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "login.json"))).AsDocument;
+                File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "login.json"))).AsDocument;
             do
             {
                 using (var server = new NamedPipeServerStream("esmis3Login", PipeDirection.InOut, 1))
