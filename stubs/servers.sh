@@ -10,10 +10,11 @@ PIDS="$PIDS $!"
 /usr/bin/python3 "$(dirname "${BASH_SOURCE[0]}")/webservice/server.py" --port 18080 --ftp-root "$STATE/ftp" >"$STATE/web.log" 2>&1 &
 PIDS="$PIDS $!"
 if [ -z "$DISPLAY" ]; then
-  Xvfb :99 -screen 0 1600x1000x24 >/dev/null 2>&1 &
+  # Xvfb picks a free display and writes its number once it takes connections.
+  Xvfb -displayfd 3 -screen 0 1600x1000x24 3>"$STATE/display" >/dev/null 2>&1 &
   PIDS="$PIDS $!"
-  export DISPLAY=:99
-  for i in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.2; done
+  for i in $(seq 50); do [ -s "$STATE/display" ] && break; sleep 0.2; done
+  export DISPLAY=:$(cat "$STATE/display")
 fi
 export MONO_IOMAP=all
 for port in 2121 18080; do
