@@ -1061,19 +1061,15 @@ namespace GARSATO.CoDesign.lib
 
             string msg = "";
 
-            // The last argument is null. The blocking download finishes before the done message is
-            // shown.
-            FileHelper.FileDownload(id, out msg, int.MaxValue, null);
+            // The download runs on after this call returns, so the done message is its last
+            // argument, shown once the file is saved; a cancelled save shows nothing.
+            FileHelper.FileDownload(id, out msg, int.MaxValue, () => MessageBox.Show("下载完成"));
             if (msg != "")
             {
                 Lefter.Invoke(new Action(() =>
                 {
                     MessageBox.Show(msg, "", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }));
-            }
-            else
-            {
-                MessageBox.Show("下载完成");
             }
         }
         #endregion
