@@ -148,7 +148,8 @@ namespace GARSATO.CoDesign.lib
         {
             ReturnMsg = "";
             FtpHelper fh = new FtpHelper();
-            var result = fh.Upload(fileCheckoutRecord.ProjectId, fileCheckoutRecord.WbsId, UserHelper.GetUserId(), files, cts, ftpProgress);
+            // Waited for on a pool thread, so the check-in below follows the upload.
+            var result = System.Threading.Tasks.Task.Run(() => fh.Upload(fileCheckoutRecord.ProjectId, fileCheckoutRecord.WbsId, UserHelper.GetUserId(), files, cts, ftpProgress)).Result;
             foreach (var file in files)
             {
                 // Uses the same path pattern as Upload, so the server gets the paths the files
