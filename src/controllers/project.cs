@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,12 +23,9 @@ namespace GARSATO.CoDesign.controllers
     public class project : UserControl
     {
         private ChromiumWebBrowser browser;
-        private ProgressBar progressBar1;
         private IContainer components = null;
         /// <summary>The details palette, where forms and tasks are shown.</summary>
         private PaletteSet details;
-        /// <summary>The menu last shown, kept while it is open.</summary>
-        private ContextMenu lastMenu;
 
         private enum NodeType
         {
@@ -60,32 +56,14 @@ namespace GARSATO.CoDesign.controllers
         {
             base.OnLoad(e);
             string address = PageCall.PageAddress("/Project/Index");
-            try
+            string last = ProjectHelper.GetLastedSelectProjectId();
+            if (last != "")
             {
-                string last = ProjectHelper.GetLastedSelectProjectId();
-                if (!string.IsNullOrEmpty(last))
-                {
-                    SelectProject(last);
-                    address += "&projectId=" + Uri.EscapeDataString(last);
-                }
+                SelectProject(last);
+                address += "&projectId=" + last;
             }
-            catch (Exception ex)
-            {
-                System.Diagnostics.Trace.WriteLine("选择上次的项目失败：" + ex.Message);
-            }
-            try
-            {
-                string msg;
-                MenuHelper.DownloadMenus(out msg);
-                if (msg != "")
-                {
-                    System.Diagnostics.Trace.WriteLine("任务菜单下载失败：" + msg);
-                }
-            }
-            catch (Exception ex)
-            {
-                System.Diagnostics.Trace.WriteLine("任务菜单下载失败：" + ex.Message);
-            }
+            string msg;
+            MenuHelper.DownloadMenus(out msg);
             browser.Load(address);
         }
 
@@ -107,13 +85,8 @@ namespace GARSATO.CoDesign.controllers
         /// <summary>Shows a node's context menu at the cursor.</summary>
         internal void ShowMenu(string id, int typeid, int nodetype, int version, string parentid, string filestate, string name)
         {
-            ContextMenu menu = new TreeHelper(this).GetTreeNodeMenu(id, typeid, nodetype, version, parentid, filestate ?? "", name ?? "");
-            lastMenu = menu;
-            // ContextMenu.Show needs a visible control with a window.
-            if (menu.MenuItems.Count > 0 && browser.IsHandleCreated && browser.Visible)
-            {
-                menu.Show(browser, browser.PointToClient(Cursor.Position));
-            }
+            ContextMenu menu = new TreeHelper(this).GetTreeNodeMenu(id, typeid, nodetype, version, parentid, filestate, name);
+            menu.Show(browser, browser.PointToClient(Cursor.Position));
         }
 
         /// <summary>Runs a script in the tree page.</summary>
@@ -141,119 +114,40 @@ namespace GARSATO.CoDesign.controllers
         }
 
         /// <summary>
-        /// Adds files to the menu's directory: dict["id"] is the directory id, dict["typeid"] its
-        /// type. The user picks the files, then they are uploaded.
+        /// Adds files to the menu's directory (dict "id", "typeid"): the user picks them, they go up
+        /// by FTP with their drawings' references, are recorded with the web service, and the
+        /// directory is refreshed.
         /// </summary>
         public async Task fnAddFile(Dictionary<string, object> dict)
         {
             int dirId = Convert.ToInt32(dict["id"]);
-            int typeid = Convert.ToInt32(dict["typeid"]);
             string[] fileNames;
             using (OpenFileDialog dialog = new OpenFileDialog())
             {
                 dialog.Title = "添加文件";
                 dialog.Multiselect = true;
-                dialog.Filter = "所有文件|*.*|图纸文件(*.dwg)|*.dwg";
                 if (dialog.ShowDialog() != DialogResult.OK)
                 {
                     return;
                 }
                 fileNames = dialog.FileNames;
             }
-            string msg = await AddFiles(dirId, typeid, fileNames);
-            if (msg != "")
+            // true: the references of a drawing are collected and uploaded with it.
+            var queue = fileNames.ToDictionary(f => f, f => true);
+            Dictionary<string, UploadFile> files = FileHelper.GetTempFiles(queue);
+            string projectId = "";
+            string wbsId = "";
+            TreeHelper.GetWbsId(dirId, ref projectId, ref wbsId);
+            string userId = UserHelper.GetUserId();
+            await new FtpHelper().Upload(projectId, wbsId, userId, files, new CancellationTokenSource(), null);
+            JObject o = JsonConvert.DeserializeObject<JObject>(FileHelper.Upload(projectId, wbsId, userId, dirId, files));
+            if (o["state"].ToString() == "1")
             {
-                MessageBox.Show(msg, "", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                fnRefreshDir(dirId.ToString(), (int)NodeType.DIR, Convert.ToInt32(dict["typeid"]));
             }
-        }
-
-        /// <summary>
-        /// Uploads the files, drawings with their references, by FTP to the directory's project and
-        /// wbs node, records them with the web service and refreshes the directory. Answers "" when
-        /// done, or the error (fnAddFile shows it).
-        /// </summary>
-        public async Task<string> AddFiles(int dirId, int typeid, string[] fileNames)
-        {
-            if (fileNames == null || fileNames.Length == 0)
+            else
             {
-                return "";
-            }
-            try
-            {
-                // true: the references of a drawing are uploaded with it.
-                var queue = new Dictionary<string, bool>();
-                foreach (string f in fileNames)
-                {
-                    queue[f] = Path.GetExtension(f).Equals(".dwg", StringComparison.OrdinalIgnoreCase);
-                }
-                Dictionary<string, UploadFile> files = FileHelper.GetTempFiles(queue);
-
-                string projectId = "";
-                string wbsId = "";
-                TreeHelper.GetWbsId(dirId, ref projectId, ref wbsId);
-                if (projectId == "" || wbsId == "")
-                {
-                    return "未找到目录所在的项目";
-                }
-                string userId = UserHelper.GetUserId();
-
-                // The same count FtpHelper sends: each file and each of its references.
-                int expected = files.Values.Sum(f => 1 + (f.filerefs == null ? 0 : f.filerefs.Count));
-                ShowProgress(0);
-                var progress = new Progress<FluentFTP.FtpProgress>(x => ShowProgress(Math.Max(1, (int)x.Progress)));
-                int uploaded;
-                try
-                {
-                    CancellationTokenSource cts = new CancellationTokenSource();
-                    uploaded = await new FtpHelper().Upload(projectId, wbsId, userId, files, cts, progress);
-                }
-                finally
-                {
-                    ShowProgress(-1);
-                }
-                if (uploaded < expected)
-                {
-                    return "文件上传失败";
-                }
-
-                string result = FileHelper.Upload(projectId, wbsId, userId, dirId, files);
-                JObject o = JsonConvert.DeserializeObject<JObject>(result);
-                if (o["state"].ToString() != "1")
-                {
-                    return o["msg"]?.ToString() ?? "文件保存失败";
-                }
-                fnRefreshDir(dirId.ToString(), (int)NodeType.DIR, typeid);
-                return "";
-            }
-            catch (Exception ex)
-            {
-                return ex.Message;
-            }
-        }
-
-        /// <summary>
-        /// 0 shows the progress bar, -1 hides it, other values move it. A report arriving after the
-        /// bar was hidden is ignored.
-        /// </summary>
-        private void ShowProgress(int percent)
-        {
-            if (progressBar1.InvokeRequired)
-            {
-                progressBar1.BeginInvoke(new Action(() => ShowProgress(percent)));
-                return;
-            }
-            if (percent < 0)
-            {
-                progressBar1.Visible = false;
-                return;
-            }
-            if (percent == 0)
-            {
-                progressBar1.Visible = true;
-            }
-            if (progressBar1.Visible)
-            {
-                progressBar1.Value = Math.Min(100, percent);
+                MessageBox.Show(o["msg"].ToString());
             }
         }
 
@@ -269,7 +163,6 @@ namespace GARSATO.CoDesign.controllers
         private void InitializeComponent()
         {
             this.browser = new ChromiumWebBrowser("about:blank");
-            this.progressBar1 = new ProgressBar();
             this.SuspendLayout();
             // 
             // browser
@@ -280,21 +173,11 @@ namespace GARSATO.CoDesign.controllers
             this.browser.Size = new Size(480, 588);
             this.browser.TabIndex = 0;
             // 
-            // progressBar1
-            // 
-            this.progressBar1.Dock = DockStyle.Bottom;
-            this.progressBar1.Location = new Point(0, 588);
-            this.progressBar1.Name = "progressBar1";
-            this.progressBar1.Size = new Size(480, 12);
-            this.progressBar1.TabIndex = 1;
-            this.progressBar1.Visible = false;
-            // 
             // project
             // 
             this.AutoScaleDimensions = new SizeF(6F, 12F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.Controls.Add(this.browser);
-            this.Controls.Add(this.progressBar1);
             this.Name = "project";
             this.Size = new Size(480, 600);
             this.Text = "我的项目";
