@@ -1,4 +1,7 @@
 using AcadHost;
+using FluentFTP;
+using GARSATO.CoDesign.lib;
+using System.Text;
 using Autodesk.AutoCAD.Windows;
 using System;
 using System.IO;
@@ -107,6 +110,25 @@ namespace GARSATO.CoDesign.Tests
 
         public static void Click(Control parent, string button)
             => Host.Invoke(() => Find<Button>(parent, button).PerformClick());
+
+        static FtpClient Ftp()
+        {
+            config c = config.Instance();
+            var client = new FtpClient(c.FtpHost, c.FtpPort, c.FtpUser, c.FtpPassword);
+            client.Connect();
+            return client;
+        }
+
+        public static void FtpPut(string path, string text)
+        {
+            using (FtpClient f = Ftp()) f.Upload(Encoding.UTF8.GetBytes(text), path, FtpRemoteExists.Overwrite, true);
+        }
+
+        /// <summary>The text of a file on the FTP server, or null while it is not there.</summary>
+        public static string FtpText(string path)
+        {
+            using (FtpClient f = Ftp()) return f.Download(out byte[] bytes, path) ? Encoding.UTF8.GetString(bytes) : null;
+        }
 
         /// <summary>Waits until the condition holds (async work such as FTP callbacks).</summary>
         public static void Until(Func<bool> condition, int seconds = 30)

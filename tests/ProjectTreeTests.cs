@@ -164,10 +164,10 @@ namespace GARSATO.CoDesign.Tests
 
             int hostId = FileId("总图.dwg", dirName), noteId = FileId("说明.txt", dirName);
             JObject info = Api("/file/FileInfo", "fileid", hostId.ToString());
-            Assert.Equal(host, FtpText((string)info["detail"]["FilePath"]));
+            Assert.Equal(host, Plugin.FtpText((string)info["detail"]["FilePath"]));
             Assert.Equal("底图.dwg", (string)info["refs"].Single()["RefName"]);
-            Assert.Equal(basemap, FtpText((string)info["refs"][0]["FtpPath"]));
-            Assert.Equal(note, FtpText((string)Api("/file/FileInfo", "fileid", noteId.ToString())["detail"]["FilePath"]));
+            Assert.Equal(basemap, Plugin.FtpText((string)info["refs"][0]["FtpPath"]));
+            Assert.Equal(note, Plugin.FtpText((string)Api("/file/FileInfo", "fileid", noteId.ToString())["detail"]["FilePath"]));
             click = Click(NodeMenu(dir.ToString(), 1, DIR, "W111_2"), "添加/添加文件");
             FileDialog("添加文件", Path.Combine(local, "说明.txt"));
             Assert.Equal("文件已存在：说明.txt", Plugin.AnswerMessage());     // refused by the service
@@ -226,7 +226,7 @@ namespace GARSATO.CoDesign.Tests
             Assert.Equal(new object[] { 2, "加了说明", "u1001" },
                 new object[] { (int)newest["Version"], (string)newest["Content"], (string)newest["CommitUser"] });
             Assert.Equal("", (string)Info(id)["State"]);
-            Plugin.Until(() => FtpText((string)newest["FilePath"]) == v2);
+            Plugin.Until(() => Plugin.FtpText((string)newest["FilePath"]) == v2);
 
             click = Click(NodeMenu(id.ToString(), 1, FILE, pid, "", "签出图.dwg"), "版本管理");
             FileVersions versions = Plugin.WaitForm<FileVersions>("查看版本：签出图.dwg");
@@ -244,7 +244,7 @@ namespace GARSATO.CoDesign.Tests
             int dir = NewDir(dirName), id = NewFile(dir, "版本图.dwg", v1);
             JToken v = Api("/file/GetFileVersions", "fileId", id.ToString())["versions"][0];
             string markPath = "/P1/W111/u1002/" + Guid.NewGuid() + ".dwg";
-            FtpPut(markPath, Dwg(mark, "批阅"));
+            Plugin.FtpPut(markPath, Dwg(mark, "批阅"));
             Api("/file/FileMarkSave", "fileId", id.ToString(), "year", (string)v["Year"], "fileVersion", "1",
                 "guidname", Path.GetFileName(markPath), "ftppath", markPath, "content", "意见");
 
@@ -491,28 +491,10 @@ namespace GARSATO.CoDesign.Tests
         static int NewFile(int dir, string name, string content)
         {
             string guid = Guid.NewGuid() + Path.GetExtension(name), ftp = "/P1/W111/u1001/" + guid;
-            FtpPut(ftp, content);
+            Plugin.FtpPut(ftp, content);
             var files = new JObject { ["k"] = new JObject { ["filename"] = name, ["guidname"] = guid, ["ftppath"] = ftp } };
             return (int)Api("/file/UploadFiles", "files", files.ToString(), "projectId", "P1", "wbsId", "W111",
                 "dirId", dir.ToString())["files"][0]["FileId"];
-        }
-
-        static FtpClient Ftp()
-        {
-            config c = config.Instance();
-            var client = new FtpClient(c.FtpHost, c.FtpPort, c.FtpUser, c.FtpPassword);
-            client.Connect();
-            return client;
-        }
-
-        static void FtpPut(string path, string text)
-        {
-            using (FtpClient f = Ftp()) f.Upload(Encoding.UTF8.GetBytes(text), path, FtpRemoteExists.Overwrite, true);
-        }
-
-        static string FtpText(string path)
-        {
-            using (FtpClient f = Ftp()) return f.Download(out byte[] bytes, path) ? Encoding.UTF8.GetString(bytes) : null;
         }
 
         /// <summary>A drawing of the AutoCAD stand-in with one text, optionally with an external reference.</summary>

@@ -151,7 +151,7 @@ namespace GARSATO.CoDesign.Tests
             JToken mark = null;
             Plugin.Until(() => (mark = Marks().FirstOrDefault(m => !before.Contains((string)m["GuidName"]))) != null);
             Assert.Equal("/P1/W111/u1001/" + mark["GuidName"], (string)mark["FilePath"]);
-            JToken[] saved = Drawings.ModelSpace(Drawings.FtpText((string)mark["FilePath"]));
+            JToken[] saved = Drawings.ModelSpace(Plugin.FtpText((string)mark["FilePath"]));
             Assert.All(saved, e => Assert.Equal(Layer, (string)e["layer"]));
             Assert.Contains(saved, e => (string)e["type"] == "MLeader" && ((string)e["mtext"]["contents"]).Contains(text));
 
@@ -162,7 +162,7 @@ namespace GARSATO.CoDesign.Tests
             Assert.Contains(NotUnderReview, output);
 
             // The next review shows every mark of the version, this one too.
-            int all = Marks().Sum(m => Drawings.ModelSpace(Drawings.FtpText((string)m["FilePath"])).Length);
+            int all = Marks().Sum(m => Drawings.ModelSpace(Plugin.FtpText((string)m["FilePath"])).Length);
             doc = OpenForReview();
             try { Plugin.Until(() => RemarkCount(doc) == all, 10); } catch (TimeoutException) { }
             int shown = RemarkCount(doc);
@@ -228,15 +228,6 @@ namespace GARSATO.CoDesign.Tests
                     .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
             }
         });
-
-        public static string FtpText(string path)
-        {
-            using (var ftp = new FtpClient("127.0.0.1", config.Instance().FtpPort, "codesign", "codesign"))
-            {
-                Assert.True(ftp.Download(out byte[] bytes, path));
-                return Encoding.UTF8.GetString(bytes);
-            }
-        }
 
         public static JToken[] ModelSpace(string drawing) => JObject.Parse(drawing)["blocks"]
             .First(b => (string)b["name"] == BlockTableRecord.ModelSpace)["entities"].ToArray();
