@@ -1,7 +1,9 @@
 using AcadHost;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
 using CefSharp.WinForms;
 using GARSATO.CoDesign.controllers;
+using System.Linq;
 using Xunit;
 
 namespace GARSATO.CoDesign.Tests
@@ -52,6 +54,25 @@ namespace GARSATO.CoDesign.Tests
             Assert.Equal("命令: ESMISDEBUG\nDEBUG", Host.Execute("ESMISDEBUG").Trim());
             Assert.True(Host.Invoke(() => Plugin.Palette("DEBUG").Visible));
             Assert.NotNull(Plugin.Control<debug>("DEBUG", "DEBUG控件"));
+        }
+
+        /// <summary>The copy button, pressed in the palette outside any command, brings D:\test.dwg's
+        /// entities into the active drawing (a folder "D:" in the working folder stands for the drive).</summary>
+        [Fact]
+        public void DebugCopyButtonCopiesTestDrawingIntoActiveOne()
+        {
+            Plugin.Start();
+            Host.Execute("ESMISDEBUG");
+            Document source = Drawings.Open(new object[] { Drawings.Text("0", "复制我") });
+            System.IO.Directory.CreateDirectory("D:");
+            Host.Invoke(() => source.Database.SaveAs(@"D:\test.dwg", DwgVersion.Current));
+            Drawings.Close(source);
+            Document doc = Drawings.Open();
+
+            Plugin.Click(Plugin.Control<debug>("DEBUG", "DEBUG控件"), "btn_test");
+
+            Assert.Equal(new[] { "复制我" }, Drawings.Entities(doc).OfType<DBText>().Select(t => t.TextString));
+            Drawings.Close(doc);
         }
     }
 }

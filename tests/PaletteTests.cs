@@ -101,6 +101,21 @@ namespace GARSATO.CoDesign.Tests
                 address = Web + "/Project/Index?userId=u1001&token=token-u1001&projectId=P1" }, result);
         }
 
+        /// <summary>A form node opens with its address filled; an unknown form shows the service's message.</summary>
+        [Fact]
+        public void OpenFormLoadsItsFilledAddress()
+        {
+            Plugin.Start();
+            var page = (ProjectPage)ShowTab("工作面板", "我的项目").JavascriptObjectRepository.GetBoundObject("CoDesign");
+            ChromiumWebBrowser details = Plugin.Find<ChromiumWebBrowser>(Plugin.Control<righter>("详情", "详细信息"), "browser");
+
+            page.OpenForm(2);
+            Assert.Equal(Web + "/Form/View?form=2&user=u1001&key=token-u1001&node=2", Address(details));
+
+            Plugin.Later(() => page.OpenForm(99));
+            Assert.Equal("表单不存在", Plugin.AnswerMessage());
+        }
+
         [Theory]
         [InlineData("W1121", "http://{host}/F?u=u1001&k=token-u1001&p=WN-P1-01&s=WN-P1-01-B1&e=WN-P1-01-B1-JG&n=15&x=")]
         [InlineData("NOPE", "http://{host}/F?u=u1001&k=token-u1001&p=&s=&e=&n=&x=")]

@@ -22,7 +22,11 @@ namespace GARSATO.CoDesign.controllers
 
         private void btn_test_Click(object sender, EventArgs e)
         {
-            DwgHelper.test();
+            // A palette runs outside any command: the active drawing must be locked to change it.
+            using (Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.LockDocument())
+            {
+                DwgHelper.test();
+            }
         }
 
         private void btn_test2_Click(object sender, EventArgs e)

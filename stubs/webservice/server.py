@@ -7,6 +7,7 @@ import argparse
 import datetime
 import json
 import os
+import re
 import shutil
 import sys
 import threading
@@ -378,7 +379,9 @@ def form_info(ctx):
     f = DB["forms"].get(int_arg(ctx, "formId"))
     if f is None:
         raise Refused("表单不存在")
-    return {"state": "1", "form": f}
+    # The form's address comes filled for the signed-in user, on this service's own host.
+    fill = {"FlowServer2": ctx["host"], "UserCode": ctx["user"], "SessionKey": ctx["token"], "id": str(f["FormId"])}
+    return {"state": "1", "form": dict(f, Url=re.sub(r"\{\$(.*?)\$\}", lambda m: fill.get(m.group(1), ""), f["Url"]))}
 
 
 @route("/file/GetFileVersions")
@@ -589,7 +592,7 @@ class Handler(BaseHTTPRequestHandler):
             try:
                 if user is None:
                     raise Refused("未登录或登录已过期")
-                result = fn({"form": form, "user": user})
+                result = fn({"form": form, "user": user, "token": token, "host": self.headers.get("Host", "")})
             except Refused as e:
                 result = "" if text else {"state": "0", "msg": str(e)}
             except Exception as e:  # a bug or a malformed request: still answer in the callers' shape
