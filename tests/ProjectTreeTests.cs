@@ -124,8 +124,7 @@ namespace GARSATO.CoDesign.Tests
         public void DeleteDirAsksRefusesNonEmptyDirThenRefreshesParent()
         {
             Select("P1");
-            int top = NewDir(U("删")), sub = (int)Api("/project/createDir", "id", top.ToString(), "nodetype", "3",
-                "typeid", "1", "dirname", U("删子"))["dirId"];
+            int top = NewDir(U("删")), sub = NewDir(U("删子"), top);
 
             Assert.Equal("目录不为空，不能删除", DeleteDir(top, "W111_2"));
             Assert.Equal("删除成功", DeleteDir(sub, top.ToString()));
@@ -144,6 +143,95 @@ namespace GARSATO.CoDesign.Tests
             string shown = Plugin.AnswerMessage();
             Done(click);
             return shown;
+        }
+
+        [Fact]
+        public void SortDirSavesTheNewOrderOfItsSubDirs()
+        {
+            Select("P1");
+            int top = NewDir(U("排"));
+            string[] names = { U("甲"), U("乙"), U("丙") };
+            int[] ids = names.Select(n => NewDir(n, top)).ToArray();
+
+            Task click = Click(NodeMenu(top.ToString(), 1, DIR, "W111_2"), "排序");
+            DirSort form = Plugin.WaitForm<DirSort>();
+            ListBox list = Plugin.Find<ListBox>(form, "lb_dirs");
+            Assert.Equal(names, Host.Invoke(() => list.Items.Cast<string>().ToArray()));
+            Host.Invoke(() => list.SelectedIndex = 2);
+            Plugin.Click(form, "btn_up");
+            Plugin.Click(form, "btn_up");
+            Plugin.Click(form, "btn_ok");
+            Done(click);
+
+            Assert.Equal(1, Count("fnRefreshDir('" + top + "',3,1);"));
+            Assert.Equal(new[] { ids[2], ids[0], ids[1] }, TreeHelper.GetDirList(top)["dirs"]
+                .Where(d => (int)d["ParentId"] == top).Select(d => (int)d["DirId"]));
+        }
+
+        /// <summary>The dir and the dirs under it are not offered; the dir moves with its files.</summary>
+        [Fact]
+        public void MoveDirOffersNoPlaceUnderItselfAndTakesItsFiles()
+        {
+            Select("P1");
+            string name = U("移"), sub = U("移子"), other = U("到");
+            int dir = NewDir(name), to = NewDir(other), file = NewFile(dir, "随行.dwg", Dwg("随行"));
+            NewDir(sub, dir);
+            int before = Count("fnRefresh('W111_2',6,1);");
+
+            Task click = Click(NodeMenu(dir.ToString(), 1, DIR, "W111_2"), "移动");
+            DirMove form = Plugin.WaitForm<DirMove>();
+            string[] places = Host.Invoke(() => Plugin.Find<ListBox>(form, "lb_dirs").Items.Cast<string>().ToArray());
+            Assert.Equal(new[] { "设计图纸", "设计图纸\\平面", "设计图纸\\平面\\一层" }, places.Take(3));
+            Assert.Contains("设计图纸\\" + other, places);
+            Assert.DoesNotContain(places, p => p.Contains(name));
+            Host.Invoke(() => Plugin.Find<ListBox>(form, "lb_dirs").SelectedItem = "设计图纸\\" + other);
+            Plugin.Click(form, "btn_ok");
+            Done(click);
+
+            Assert.Equal(before + 1, Count("fnRefresh('W111_2',6,1);"));
+            Assert.Equal(1, Count("fnRefresh('" + to + "',3,1);"));
+            Assert.Equal(to, (int)Api("/Project/GetDirInfo", "dirId", dir.ToString())["dir"]["ParentId"]);
+            Assert.EndsWith("\\" + other + "\\" + name, (string)Api("/file/FileInfo", "fileid", file.ToString())["path"]);
+        }
+
+        [Fact]
+        public void RenameDirRefusesTakenNameThenRenamesAndRefreshesParent()
+        {
+            Select("P1");
+            string taken = U("名");
+            int dir = NewDir(U("改")), sub = NewDir(U("改子"), dir);
+            NewDir(taken, dir);
+            ContextMenu menu = NodeMenu(sub.ToString(), 1, DIR, dir.ToString());
+
+            Assert.Equal("名称已存在：" + taken, AddDir(menu, "重命名", taken, refused: true));
+            Assert.Equal("重命名成功", AddDir(menu, "重命名", "新名"));
+            Assert.Equal(1, Count("fnRefresh('" + dir + "',3,1);"));
+            Assert.Equal("新名", (string)Api("/Project/GetDirInfo", "dirId", sub.ToString())["dir"]["DirName"]);
+        }
+
+        [Fact]
+        public void DownloadDirFetchesCheckedFilesOfThatDirIntoItsWorkFolder()
+        {
+            Select("P1");
+            string dirName = U("目录下载"), want = "要.dwg", text = Dwg(want);
+            int dir = NewDir(dirName);
+            NewFile(dir, want, text);
+            NewFile(dir, "不要.dwg", Dwg("不要"));
+            NewFile(NewDir(U("其他"), dir), "子目录的.dwg", Dwg("子"));
+
+            Task click = Click(NodeMenu(dir.ToString(), 1, DIR, "W111_2"), "下载");
+            downloadSecFolder form = Plugin.WaitForm<downloadSecFolder>();
+            Host.Invoke(() =>
+            {
+                CheckedListBox list = Plugin.Find<CheckedListBox>(form, "clb_files");
+                Assert.Equal(new[] { want, "不要.dwg" }, list.Items.Cast<string>());
+                list.SetItemChecked(0, true);
+            });
+            Press(form, "btn_download");
+            Assert.Equal("下载完成", Plugin.AnswerMessage());
+            Done(click);
+            Assert.Equal(text, File.ReadAllText(Path.Combine(Sec, dirName, want)));
+            Assert.False(File.Exists(Path.Combine(Sec, dirName, "不要.dwg")));
         }
 
         [Fact]
@@ -470,9 +558,9 @@ namespace GARSATO.CoDesign.Tests
 
         static JToken Info(int file) => Api("/file/FileInfo", "fileid", file.ToString())["file"];
 
-        /// <summary>A new dir of the user in W111_2 (设计图纸).</summary>
-        static int NewDir(string name)
-            => (int)Api("/project/createDir", "id", "W111_2", "nodetype", "6", "typeid", "1", "dirname", name)["dirId"];
+        /// <summary>A new dir of the user in W111_2 (设计图纸), or under the dir parent.</summary>
+        static int NewDir(string name, int parent = 0) => (int)Api("/project/createDir", "id", parent == 0 ? "W111_2" : parent.ToString(),
+            "nodetype", parent == 0 ? "6" : "3", "typeid", "1", "dirname", name)["dirId"];
 
         static int DirId(string name)
         {

@@ -39,6 +39,12 @@ namespace GARSATO.CoDesign.forms
             get;
             internal set;
         }
+        /// <summary>Renames the dir "id" instead of adding one under it.</summary>
+        public bool rename
+        {
+            get;
+            internal set;
+        }
         private string str = lib.config.Instance().BadChars;
         private IContainer components = null;
         public AddTreeNode()
@@ -78,13 +84,17 @@ namespace GARSATO.CoDesign.forms
                 dic.Add("typeid", typeid.ToString());
                 dic.Add("dirname", dirname);
                 // Result blocks the UI thread until the POST returns.
-                string res = api.Post("/project/createDir", dic).Result;
+                string res = api.Post(rename ? "/project/DirRename" : "/project/createDir", dic).Result;
                 JObject result = JsonConvert.DeserializeObject<JObject>(res);
                 int state = Convert.ToInt32(result["state"]);
                 // Only state 1 counts as success. Any other state shows the server's msg.
                 if (state == 1)
                 {
-                    MessageBox.Show("添加成功");
+                    if (rename)
+                    {
+                        nodetype = Convert.ToInt32(result["parent"]["nodetype"]);
+                    }
+                    MessageBox.Show(rename ? "重命名成功" : "添加成功");
                     Close();
                     this.DialogResult = DialogResult.OK;
                 }

@@ -25,26 +25,32 @@ namespace GARSATO.CoDesign.forms
         private string Wbsid;
         private int Typeid;
         private string Folder;
+        private int Secfolderid;
+        private string DirPath;
         private JToken[] Files = new JToken[0];
         private CancellationTokenSource cts;
         private System.ComponentModel.IContainer components = null;
 
-        public downloadSecFolder(string wbsid, int typeid, string folder)
+        /// <summary>With a dirPath (as the service gives a dir's path), only the files of that dir
+        /// in the special folder secfolderid are listed.</summary>
+        public downloadSecFolder(string wbsid, int typeid, string folder, int secfolderid = 2, string dirPath = null)
         {
             Wbsid = wbsid;
             Typeid = typeid;
             Folder = folder;
+            Secfolderid = secfolderid;
+            DirPath = dirPath;
             InitializeComponent();
             bindFiles();
         }
 
         private void bindFiles()
         {
-            string res = FileHelper.GetDownloadFiles(Wbsid, Typeid);
+            string res = FileHelper.GetDownloadFiles(Wbsid, Typeid, Secfolderid);
             JObject jo = JsonConvert.DeserializeObject<JObject>(res);
             if (jo["state"].ToString() == "1")
             {
-                Files = jo["files"].ToArray();
+                Files = jo["files"].Where(f => DirPath == null || f["Path"].ToString() == DirPath).ToArray();
                 foreach (JToken f in Files)
                 {
                     clb_files.Items.Add(f["FileName"].ToString());

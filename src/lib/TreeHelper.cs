@@ -190,9 +190,7 @@ namespace GARSATO.CoDesign.lib
                         var m_rename = new MenuItem("重命名");
                         m_rename.Index = 9;
                         m_rename.Tag = dict_;
-                        // Directory rename reuses the file rename handler. That handler reads
-                        // "filename", which is added to the dictionary only for file nodes.
-                        m_rename.Click += FileRename_Click;
+                        m_rename.Click += DirRename_Click;
                         var m_workfolder = new MenuItem("工作目录");
                         m_workfolder.Index = 10;
                         m_workfolder.Tag = dict_;
@@ -543,14 +541,93 @@ namespace GARSATO.CoDesign.lib
 
         private void Sort_Click(object sender, EventArgs e)
         {
+            var mi = sender as MenuItem;
+            var dict_ = mi.Tag as Dictionary<string, object>;
+            string id = dict_["id"].ToString();
+
+            DirSort form = new DirSort(Convert.ToInt32(id));
+            if (form.ShowDialog() == DialogResult.OK)
+            {
+                (Lefter as GARSATO.CoDesign.controllers.project).fnRefreshDir(id, (int)dict_["nodetype"], (int)dict_["typeid"]);
+            }
         }
 
         private void downloadDir_Click(object sender, EventArgs e)
         {
+            config config = config.Instance();
+            var mi = sender as MenuItem;
+            var dict_ = mi.Tag as Dictionary<string, object>;
+
+            int dirId = Convert.ToInt32(dict_["id"]);
+
+            string resultString = GetDirInfo(dirId);
+            dynamic o = JsonConvert.DeserializeObject(resultString) as Newtonsoft.Json.Linq.JObject;
+
+            if (o["state"].ToString() == "1")       //远程请求成功
+            {
+                // The dialog lists the files of the dir's special folder ("<wbsid>_<n>") that lie in
+                // this dir, and downloads the checked ones into the dir's work folder.
+                string relativePath = (string)o["path"];
+                string[] parts = GetDirList(dirId)["secfolder"]["id"].ToString().Split('_');
+                downloadSecFolder form = new downloadSecFolder(parts[0], (int)dict_["typeid"], config.RootFolder + relativePath + "\\",
+                    Convert.ToInt32(parts[1]), relativePath);
+                form.ShowDialog();
+            }
+            else
+            {
+                string msg = (string)o["msg"];
+                Lefter.Invoke(new Action(() =>
+                {
+                    MessageBox.Show(msg, "", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }));
+            }
         }
 
         private void Move_Click(object sender, EventArgs e)
         {
+            var mi = sender as MenuItem;
+            var dict_ = mi.Tag as Dictionary<string, object>;
+            int typeid = (int)dict_["typeid"];
+
+            DirMove form = new DirMove(Convert.ToInt32(dict_["id"]));
+            if (form.ShowDialog() == DialogResult.OK)
+            {
+                // The old and the new parent, as the service answers them.
+                var lefter = Lefter as GARSATO.CoDesign.controllers.project;
+                lefter.fnRefresh(form.From["id"].ToString(), (int)form.From["nodetype"], typeid);
+                lefter.fnRefresh(form.To["id"].ToString(), (int)form.To["nodetype"], typeid);
+            }
+        }
+
+        private void DirRename_Click(object sender, EventArgs e)
+        {
+            var mi = sender as MenuItem;
+            var dict_ = mi.Tag as Dictionary<string, object>;
+
+            AddTreeNode form = new AddTreeNode();
+            form.Text = "重命名";
+            form.rename = true;
+            form.id = dict_["id"].ToString();
+            form.typeid = (int)dict_["typeid"];
+            form.nodetype = (int)dict_["nodetype"];
+            // After a rename the form holds the parent's node type, as the service answers it.
+            if (form.ShowDialog() == DialogResult.OK)
+            {
+                (Lefter as GARSATO.CoDesign.controllers.project).fnRefresh(dict_["parentid"].ToString(), form.nodetype, form.typeid);
+            }
+        }
+
+        /// <summary>
+        /// The dir's special folder ("secfolder": id, name) and all of that folder's dirs ("dirs":
+        /// DirId, DirName, ParentId) in tree order: each dir before its sub-dirs, siblings in their order.
+        /// </summary>
+        internal static JObject GetDirList(int dirId)
+        {
+            var api = new ApiHelper();
+            var dict = new Dictionary<string, string>();
+            dict.Add("dirId", dirId.ToString());
+            var result = api.Post("/Project/GetDirList", dict).Result;
+            return JsonConvert.DeserializeObject<JObject>(result);
         }
 
         private void workfolderDir_Click(object sender, EventArgs e)

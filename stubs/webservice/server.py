@@ -328,8 +328,73 @@ def dir_delete(ctx):
             any(f["DirId"] == d["DirId"] for f in DB["files"].values()):
         raise Refused("目录不为空，不能删除")
     del DB["dirs"][d["DirId"]]
-    parent = {"id": d["ParentId"], "nodetype": 3} if d["ParentId"] else {"id": d["SecFolder"], "nodetype": 6}
-    return {"state": "1", "parent": parent}
+    return {"state": "1", "parent": parent_node(d)}
+
+
+def parent_node(d):
+    return {"id": d["ParentId"], "nodetype": 3} if d["ParentId"] else {"id": d["SecFolder"], "nodetype": 6}
+
+
+def dir_key(d):
+    """A dir's place among its siblings: its id until a sort gives it another."""
+    return d.get("ShowIndex", d["DirId"])
+
+
+def sec_dirs(sec_id, parent=0):
+    """The dirs of a special folder in tree order: each dir, then its sub-dirs, siblings in their sort order."""
+    out = []
+    for d in sorted((x for x in DB["dirs"].values() if x["SecFolder"] == sec_id and x["ParentId"] == parent), key=dir_key):
+        out += [d] + sec_dirs(sec_id, d["DirId"])
+    return out
+
+
+@route("/Project/GetDirList")
+def dir_list(ctx):
+    sec = dir_sec(get_dir(int_arg(ctx, "dirId")))
+    return {"state": "1", "secfolder": {"id": sec["id"], "name": sec["name"]},
+            "dirs": [{"DirId": d["DirId"], "DirName": d["DirName"], "ParentId": d["ParentId"]} for d in sec_dirs(sec["id"])]}
+
+
+@route("/Project/DirSort")
+def dir_sort(ctx):
+    d = get_dir(int_arg(ctx, "dirId"))
+    if not may_manage_dir(ctx["user"], d):
+        raise Refused("没有排序该目录的权限")
+    subs = [x for x in DB["dirs"].values() if x["ParentId"] == d["DirId"]]
+    try:
+        order = [DB["dirs"][int(i)] for i in arg(ctx, "ids", "").split(",")]
+    except (KeyError, ValueError):
+        order = []
+    if sorted(x["DirId"] for x in order) != sorted(x["DirId"] for x in subs):
+        raise Refused("子目录已变动，请刷新后再排序")
+    for key, x in zip(sorted(map(dir_key, subs)), order):
+        x["ShowIndex"] = key
+    return {"state": "1"}
+
+
+@route("/Project/DirMove")
+def dir_move(ctx):
+    d, target = get_dir(int_arg(ctx, "dirId")), int_arg(ctx, "parentId")
+    if not may_manage_dir(ctx["user"], d):
+        raise Refused("没有移动该目录的权限")
+    if target and (get_dir(target)["SecFolder"] != d["SecFolder"] or d in dir_chain(target)):
+        raise Refused("不能移动到该目录")
+    if name_taken(target, d["DirName"], d["SecFolder"], skip=d["DirId"]):
+        raise Refused("名称已存在：%s" % d["DirName"])
+    old = parent_node(d)
+    d["ParentId"] = target
+    return {"state": "1", "parent": old, "target": parent_node(d)}
+
+
+@route("/Project/DirRename")
+def dir_rename(ctx):
+    d, name = get_dir(int_arg(ctx, "id")), check_name(arg(ctx, "dirname"))
+    if not may_manage_dir(ctx["user"], d):
+        raise Refused("没有重命名该目录的权限")
+    if name_taken(d["ParentId"], name, d["SecFolder"], skip=d["DirId"]):
+        raise Refused("名称已存在：%s" % name)
+    d["DirName"] = name
+    return {"state": "1", "parent": parent_node(d)}
 
 
 @route("/Project/IsManager")
