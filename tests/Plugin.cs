@@ -111,23 +111,29 @@ namespace GARSATO.CoDesign.Tests
         public static void Click(Control parent, string button)
             => Host.Invoke(() => Find<Button>(parent, button).PerformClick());
 
-        static FtpClient Ftp()
+        /// <summary>One FTP call on a connection of its own, made with FluentFTP's async calls: under Mono its
+        /// blocking reads race with the socket callbacks (a read that times out, or a late
+        /// "Safe handle has been closed").</summary>
+        static T Ftp<T>(Func<FtpClient, Task<T>> call) => Task.Run(async () =>
         {
             config c = config.Instance();
-            var client = new FtpClient(c.FtpHost, c.FtpPort, c.FtpUser, c.FtpPassword);
-            client.Connect();
-            return client;
-        }
+            using (var client = new FtpClient(c.FtpHost, c.FtpPort, c.FtpUser, c.FtpPassword))
+            {
+                await client.ConnectAsync();
+                T result = await call(client);
+                await client.DisconnectAsync();
+                return result;
+            }
+        }).Result;
 
         public static void FtpPut(string path, string text)
-        {
-            using (FtpClient f = Ftp()) f.Upload(Encoding.UTF8.GetBytes(text), path, FtpRemoteExists.Overwrite, true);
-        }
+            => Ftp(f => f.UploadAsync(Encoding.UTF8.GetBytes(text), path, FtpRemoteExists.Overwrite, true));
 
         /// <summary>The text of a file on the FTP server, or null while it is not there.</summary>
         public static string FtpText(string path)
         {
-            using (FtpClient f = Ftp()) return f.Download(out byte[] bytes, path) ? Encoding.UTF8.GetString(bytes) : null;
+            byte[] bytes = Ftp(f => f.DownloadAsync(path, CancellationToken.None));
+            return bytes == null ? null : Encoding.UTF8.GetString(bytes);
         }
 
         /// <summary>Waits until the condition holds (async work such as FTP callbacks).</summary>

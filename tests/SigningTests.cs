@@ -1,7 +1,6 @@
 using AcadHost;
 using Autodesk.AutoCAD.DatabaseServices;
 using CefSharp.WinForms;
-using FluentFTP;
 using GARSATO.CoDesign.controllers;
 using GARSATO.CoDesign.forms;
 using GARSATO.CoDesign.lib;
@@ -11,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
@@ -40,23 +38,9 @@ namespace GARSATO.CoDesign.Tests
         static JObject Post(string path, Dictionary<string, string> fields)
             => JObject.Parse(new ApiHelper().Post(path, fields).Result);
 
-        /// <summary>One FTP call; async, as FluentFTP's blocking reads race with Mono's socket
-        /// callbacks (a rare "Safe handle has been closed" crash).</summary>
-        static async Task<T> Ftp<T>(Func<FtpClient, Task<T>> call)
-        {
-            config c = config.Instance();
-            using (var client = new FtpClient(c.FtpHost, c.FtpPort, c.FtpUser, c.FtpPassword))
-            {
-                await client.ConnectAsync();
-                T result = await call(client);
-                await client.DisconnectAsync();
-                return result;
-            }
-        }
-
         /// <summary>Publishes a copy of the seed drawing with the "{设计}" and "{审核}" placeholders on
         /// layer SIGN: FTP upload, then /file/UploadFiles. Gives back the file id and its FTP path.</summary>
-        static async Task<(int id, string ftp)> Publish(string name)
+        static (int id, string ftp) Publish(string name)
         {
             Plugin.Start();
             if (dirId == 0)
@@ -66,7 +50,7 @@ namespace GARSATO.CoDesign.Tests
             }
             string guid = Guid.NewGuid() + ".dwg", ftp = "/P1/W111/u1001/" + guid;
             string seed = Path.Combine(Plugin.Dir, "../../../../stubs/webservice/data/files/70282a28-a8bb-40d3-83a1-8ab92e5b5a1f.dwg");
-            await Ftp(client => client.UploadAsync(File.ReadAllBytes(seed), ftp, FtpRemoteExists.Overwrite, true));
+            Plugin.FtpPut(ftp, File.ReadAllText(seed));
             var files = new { f = new { filename = name, guidname = guid, ftppath = ftp } };
             JObject reply = Post("/file/UploadFiles", new Dictionary<string, string>
                 { ["dirId"] = dirId.ToString(), ["files"] = JsonConvert.SerializeObject(files) });
@@ -74,8 +58,7 @@ namespace GARSATO.CoDesign.Tests
         }
 
         /// <summary>The drawing on the FTP server (the stand-in's drawings are JSON).</summary>
-        static async Task<JObject> Drawing(string ftp)
-            => JObject.Parse(System.Text.Encoding.UTF8.GetString(await Ftp(client => client.DownloadAsync(ftp, CancellationToken.None))));
+        static JObject Drawing(string ftp) => JObject.Parse(Plugin.FtpText(ftp));
 
         static IEnumerable<JToken> ModelSpace(JObject drawing, string type, string layer)
             => drawing["blocks"].First(b => (string)b["name"] == "*Model_Space")["entities"]
@@ -109,14 +92,14 @@ namespace GARSATO.CoDesign.Tests
         }
 
         [Fact]
-        public async Task FileAutoSignInsertsTheSignersDrawingsAtTheirPlaceholders()
+        public void FileAutoSignInsertsTheSignersDrawingsAtTheirPlaceholders()
         {
-            var (id, ftp) = await Publish("自动签名.dwg");
+            var (id, ftp) = Publish("自动签名.dwg");
 
             string msg = Page.FileAutoSign(Paras(id) + "{$SignRoleUser|设计@u1001#审核@u1002$}", "");
 
             Assert.Equal("自动签名.dwg", msg);
-            JObject drawing = await Drawing(ftp);
+            JObject drawing = Drawing(ftp);
             Assert.All(ModelSpace(drawing, "DBText", "SIGN"), t => Assert.Equal("", (string)t["text"]));
             Assert.Equal(new[] { "设计_u1001 152,19", "审核_u1002 152,4" }, ModelSpace(drawing, "BlockReference", "0")
                 .Select(r => (string)r["block"] + " " + r["position"][0] + "," + r["position"][1]));
@@ -126,19 +109,19 @@ namespace GARSATO.CoDesign.Tests
 
         /// <summary>A signing with no signers is answered with its reason; the drawing stays unsigned.</summary>
         [Fact]
-        public async Task FileAutoSignWithoutSignersLeavesTheDrawing()
+        public void FileAutoSignWithoutSignersLeavesTheDrawing()
         {
             string name = "未签名" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".dwg";
-            var (id, ftp) = await Publish(name);
+            var (id, ftp) = Publish(name);
 
             Assert.Equal("没有指定签名人员", Page.FileAutoSign(Paras(id) + "{$SignRoleUser|$}", ""));
-            Assert.Equal(new[] { "{设计}", "{审核}" }, ModelSpace(await Drawing(ftp), "DBText", "SIGN").Select(t => (string)t["text"]));
+            Assert.Equal(new[] { "{设计}", "{审核}" }, ModelSpace(Drawing(ftp), "DBText", "SIGN").Select(t => (string)t["text"]));
         }
 
         [Fact]
-        public async Task FileHandSignInsertsBacksClearsAndSaves()
+        public void FileHandSignInsertsBacksClearsAndSaves()
         {
-            var (id, ftp) = await Publish("手动签名.dwg");
+            var (id, ftp) = Publish("手动签名.dwg");
             Assert.Equal("", Page.FileHandSign(Paras(id)));
             dwgHandSign form = Plugin.WaitForm<dwgHandSign>();
 
@@ -154,13 +137,13 @@ namespace GARSATO.CoDesign.Tests
             Plugin.Click(form, "btn_save");
 
             Assert.Equal("签名保存成功", Plugin.AnswerMessage());
-            Assert.Equal(new[] { "u1001" }, ModelSpace(await Drawing(ftp), "BlockReference", "SIGNBLOCK").Select(r => (string)r["block"]));
+            Assert.Equal(new[] { "u1001" }, ModelSpace(Drawing(ftp), "BlockReference", "SIGNBLOCK").Select(r => (string)r["block"]));
         }
 
         [Fact]
         public async Task FileHandSignCloseAsksAndDropsTheSignatures()
         {
-            var (id, ftp) = await Publish("放弃签名.dwg");
+            var (id, ftp) = Publish("放弃签名.dwg");
             Assert.Equal("", Page.FileHandSign(Paras(id)));
             dwgHandSign form = Plugin.WaitForm<dwgHandSign>();
             Insert(form);
@@ -172,16 +155,16 @@ namespace GARSATO.CoDesign.Tests
 
             Assert.True(Host.Invoke(() => form.IsDisposed));
             Assert.DoesNotContain(Host.Invoke(() => AcApp.DocumentManager.Select(d => d.Database.Filename).ToList()), f => f == path);
-            Assert.Empty(ModelSpace(await Drawing(ftp), "BlockReference", "SIGNBLOCK"));
+            Assert.Empty(ModelSpace(Drawing(ftp), "BlockReference", "SIGNBLOCK"));
         }
 
         [Theory]
         [InlineData("设计,审核", "SIGN", "")]
         [InlineData("设计,校对,批准", "SIGN", "指定签名图层不存在校对,批准,标记")]
         [InlineData("设计", "图签", "指定签名图层不存在")]
-        public async Task FileCheckSignConfigNamesTheMissingPlaceholders(string roles, string layer, string expected)
+        public void FileCheckSignConfigNamesTheMissingPlaceholders(string roles, string layer, string expected)
         {
-            var (id, _) = await Publish("签名检查" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".dwg");
+            var (id, _) = Publish("签名检查" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".dwg");
             Assert.Equal(expected, Page.FileCheckSignConfig(Paras(id) + "{$SignRole|" + roles + "$}{$SignLayerName|" + layer + "$}"));
         }
     }
