@@ -6,10 +6,6 @@ dotnet build GARSATO.CoDesign.slnx -nologo -v q
 source stubs/servers.sh
 runner=$(find "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3" -name xunit.console.exe -path '*net48*' | head -1)
 status=0
-# The runner runs from a copy with the legacy unhandled-exception policy, as the host has (stubs/AutoCAD/App.config):
-# under Mono a late socket callback of FluentFTP 33's blocking reads would otherwise end the whole run.
-cp -r "$(dirname "$runner")" "$STATE/runner"
-sed -i 's|<runtime>|<runtime><legacyUnhandledExceptionPolicy enabled="1" />|' "$STATE/runner/xunit.console.exe.config"
-mono "$STATE/runner/xunit.console.exe" tests/bin/Debug/net48/GARSATO.CoDesign.Tests.dll -noshadow -noappdomain -parallel none -xml "$STATE/results.xml" "$@" || status=$?
+mono "$runner" tests/bin/Debug/net48/GARSATO.CoDesign.Tests.dll -noshadow -noappdomain -parallel none -xml "$STATE/results.xml" "$@" || status=$?
 python3 -c "import sys,xml.etree.ElementTree as E; a=E.parse(sys.argv[1]).getroot().find('assembly'); print('%s passed, %s failed, %s skipped' % (a.get('passed'), int(a.get('failed'))+int(a.get('errors')), a.get('skipped')))" "$STATE/results.xml"
 exit $status

@@ -111,9 +111,7 @@ namespace GARSATO.CoDesign.Tests
         public static void Click(Control parent, string button)
             => Host.Invoke(() => Find<Button>(parent, button).PerformClick());
 
-        /// <summary>One FTP call on a connection of its own, made with FluentFTP's async calls: under Mono its
-        /// blocking reads race with the socket callbacks (a read that times out, or a late
-        /// "Safe handle has been closed").</summary>
+        /// <summary>One FTP call on a connection of its own, made with FluentFTP's async calls.</summary>
         static T Ftp<T>(Func<FtpClient, Task<T>> call) => Task.Run(async () =>
         {
             config c = config.Instance();
