@@ -151,7 +151,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             switch ((name ?? "").ToUpperInvariant())
             {
                 case "LOCALROOTPREFIX": return HostFolder;
-                case "CLAYER": return (doc?.Database.Clayer.GetObject(OpenMode.ForRead) as LayerTableRecord)?.Name ?? "0";
+                case "CLAYER": return (doc?.Database.Clayer.obj as LayerTableRecord)?.Name ?? "0";
                 case "DWGNAME": return doc?.Name ?? "";
                 case "DWGPREFIX": return doc != null && doc.IsNamedDrawing ? Path.GetDirectoryName(Path.GetFullPath(DrawingFile.Native(doc.Database.Filename))) + Path.DirectorySeparatorChar : "";
                 default: throw new AcEx(Runtime.ErrorStatus.InvalidInput, "unknown system variable " + name);

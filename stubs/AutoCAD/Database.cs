@@ -135,7 +135,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Database Database { get; }
 
         public Transaction StartTransaction() { var t = new Transaction(this); stack.Add(t); return t; }
-        public OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(this);
+        public OpenCloseTransaction StartOpenCloseTransaction() { var t = new OpenCloseTransaction(this); openClose.Add(t); return t; }
+        /// <summary>The open-close transactions not yet ended.</summary>
+        internal readonly List<Transaction> openClose = new List<Transaction>();
         public Transaction TopTransaction => stack.Count == 0 ? null : stack[stack.Count - 1];
         public int NumberOfActiveTransactions => stack.Count;
     }
@@ -147,6 +149,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly TransactionManager manager;
         readonly List<Action> undo = new List<Action>();
         readonly HashSet<DBObject> saved = new HashSet<DBObject>();
+        /// <summary>Objects it holds open for write, and (an open-close transaction) open for read.</summary>
+        internal readonly HashSet<DBObject> writing = new HashSet<DBObject>(), reading = new HashSet<DBObject>();
         bool done;
 
         internal Transaction(TransactionManager manager) { this.manager = manager; }
@@ -157,7 +161,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             DBObject o = id.obj ?? throw new AcEx(ErrorStatus.NullObjectId);
             if (o.erased && !openErased) throw new AcEx(ErrorStatus.WasErased);
-            if (mode == OpenMode.ForWrite) { o.database?.AssertWritable(); Save(o); }
+            if (mode == OpenMode.ForWrite) o.OpenForWrite(this);
+            else if (this is OpenCloseTransaction) reading.Add(o);
             return o;
         }
 
@@ -175,6 +180,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (done) return;
             done = true;
+            manager.openClose.Remove(this);
             int i = manager.stack.IndexOf(this);
             if (i >= 0) manager.stack.RemoveAt(i);
             if (i > 0)
@@ -182,6 +188,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 Transaction parent = manager.stack[i - 1];
                 parent.undo.AddRange(undo);
                 parent.saved.UnionWith(saved);
+                parent.writing.UnionWith(writing);
             }
         }
 
@@ -189,6 +196,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (done) return;
             done = true;
+            manager.openClose.Remove(this);
             manager.stack.Remove(this);
             for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
         }
@@ -264,9 +272,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Transaction top = obj?.database?.TransactionManager.TopTransaction;
             if (top != null) return top.GetObject(this, mode, openErased);
             if (obj == null) throw new AcEx(ErrorStatus.NullObjectId);
-            if (obj.erased && !openErased) throw new AcEx(ErrorStatus.WasErased);
-            if (mode == OpenMode.ForWrite) obj.database?.AssertWritable();
-            return obj;
+            // As in AutoCAD, opening through the id takes the top transaction of the id's drawing.
+            throw new AcEx(ErrorStatus.NoActiveTransactions);
         }
 
         public static bool operator ==(ObjectId a, ObjectId b) => ReferenceEquals(a.obj, b.obj);
@@ -316,8 +323,31 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Erase() => Erase(true);
         public void Erase(bool erasing) { WillWrite(); erased = erasing; }
-        public void UpgradeOpen() => WillWrite();
-        public void DowngradeOpen() { }
+        /// <summary>As in AutoCAD, an object already open for write cannot be upgraded.</summary>
+        public void UpgradeOpen()
+        {
+            Transaction top = database?.TransactionManager.TopTransaction;
+            if (top == null) { WillWrite(); return; }
+            if (database.TransactionManager.stack.Any(t => t.writing.Contains(this))) throw new AcEx(ErrorStatus.WasOpenForWrite);
+            OpenForWrite(top);
+        }
+
+        public void DowngradeOpen()
+        {
+            if (database != null) foreach (Transaction t in database.TransactionManager.stack) t.writing.Remove(this);
+        }
+
+        /// <summary>As in AutoCAD, a write open fails while an open-close transaction still holds the
+        /// object open for read, and for an entity on a locked layer.</summary>
+        internal void OpenForWrite(Transaction by)
+        {
+            if (database == null) return;
+            if (database.TransactionManager.openClose.Any(t => t != by && t.reading.Contains(this))) throw new AcEx(ErrorStatus.WasOpenForRead);
+            if (this is Entity e && database.layerTable.Find(e.Layer) is LayerTableRecord l && l.IsLocked) throw new AcEx(ErrorStatus.OnLockedLayer, e.Layer);
+            database.AssertWritable();
+            by.Save(this);
+            by.writing.Add(this);
+        }
 
         /// <summary>Objects belong to their database: disposing one does nothing.</summary>
         public override void Dispose() { }
@@ -369,7 +399,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Add(LayerTableRecord value) => AddRecord(value);
     }
 
-    public sealed class LayerTableRecord : SymbolTableRecord { }
+    public sealed class LayerTableRecord : SymbolTableRecord
+    {
+        /// <summary>Entities on a locked layer cannot be opened for write.</summary>
+        public bool IsLocked { get; set; }
+    }
 
     public sealed class BlockTable : SymbolTable
     {

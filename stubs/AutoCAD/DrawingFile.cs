@@ -98,7 +98,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 db.layerTable.records.Clear();
                 db.blockTable.records.Clear();
-                foreach (JToken l in (JArray)j["layers"] ?? new JArray()) EnsureLayer(db, (string)l["name"]);
+                foreach (JToken l in (JArray)j["layers"] ?? new JArray()) EnsureLayer(db, (string)l["name"]).IsLocked = (bool?)l["locked"] ?? false;
                 EnsureLayer(db, "0");
                 var blocks = ((JArray)j["blocks"] ?? new JArray()).Cast<JObject>().ToList();
                 foreach (JObject b in blocks) NewBlock(db, (string)b["name"], (string)b["xref"]);
@@ -149,7 +149,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 ["format"] = Format,
                 ["clayer"] = (db.Clayer.obj as LayerTableRecord)?.Name ?? "0",
-                ["layers"] = new JArray(db.layerTable.records.Where(r => !r.erased).Select(r => new JObject { ["name"] = r.Name })),
+                ["layers"] = new JArray(db.layerTable.records.Where(r => !r.erased).Cast<LayerTableRecord>().Select(r => r.IsLocked ? new JObject { ["name"] = r.Name, ["locked"] = true } : new JObject { ["name"] = r.Name })),
                 ["blocks"] = blocks,
             };
         }

@@ -97,6 +97,7 @@ namespace Autodesk.AutoCAD.Runtime
         OK = 0, NotApplicable = 3, InvalidInput = 4, InvalidIndex = 5, KeyNotFound = 23, DuplicateRecordName = 24,
         NullObjectId = 67, WasErased = 84, NoDatabase = 86, AlreadyInDb = 88, FileAccessErr = 114,
         FileSharingViolation = 119, FileNotFound = 111, BadDwgHeader = 138, LockViolation = 413,
+        WasOpenForRead = 80, WasOpenForWrite = 81, OnLockedLayer = 143, NoActiveTransactions = 367,
     }
 
     /// <summary>AutoCAD's own exception; Message is the status name, such as "eFileNotFound".</summary>
