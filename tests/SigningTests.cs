@@ -39,8 +39,9 @@ namespace GARSATO.CoDesign.Tests
             => JObject.Parse(new ApiHelper().Post(path, fields).Result);
 
         /// <summary>Publishes a copy of the seed drawing with the "{设计}" and "{审核}" placeholders on
-        /// layer SIGN: FTP upload, then /file/UploadFiles. Gives back the file id and its FTP path.</summary>
-        static (int id, string ftp) Publish(string name)
+        /// layer SIGN (and the text given there too), its layer WALL locked: FTP upload, then
+        /// /file/UploadFiles. Gives back the file id and its FTP path.</summary>
+        static (int id, string ftp) Publish(string name, string signText = null)
         {
             Plugin.Start();
             if (dirId == 0)
@@ -50,7 +51,12 @@ namespace GARSATO.CoDesign.Tests
             }
             string guid = Guid.NewGuid() + ".dwg", ftp = "/P1/W111/u1001/" + guid;
             string seed = Path.Combine(Plugin.Dir, "../../../../stubs/webservice/data/files/70282a28-a8bb-40d3-83a1-8ab92e5b5a1f.dwg");
-            Plugin.FtpPut(ftp, File.ReadAllText(seed));
+            JObject drawing = JObject.Parse(File.ReadAllText(seed));
+            drawing["layers"].First(l => (string)l["name"] == "WALL")["locked"] = true;
+            if (signText != null)
+                ((JArray)drawing["blocks"].First(b => (string)b["name"] == "*Model_Space")["entities"]).Add(JObject.FromObject(
+                    new { type = "DBText", layer = "SIGN", text = signText, position = new[] { 100, 40, 0 } }));
+            Plugin.FtpPut(ftp, drawing.ToString());
             var files = new { f = new { filename = name, guidname = guid, ftppath = ftp } };
             JObject reply = Post("/file/UploadFiles", new Dictionary<string, string>
                 { ["dirId"] = dirId.ToString(), ["files"] = JsonConvert.SerializeObject(files) });
@@ -91,14 +97,17 @@ namespace GARSATO.CoDesign.Tests
                 ParaHelper.GetParas("{$a|1$}{$b$}{$c|2|3$}{$a|4$}$d|x y}"));
         }
 
-        [Fact]
-        public void FileAutoSignInsertsTheSignersDrawingsAtTheirPlaceholders()
+        [Theory]
+        [InlineData("设计@u1001#审核@u1002")]
+        [InlineData("设计@u1001#审核@u1002#")]
+        public void FileAutoSignInsertsTheSignersDrawingsAtTheirPlaceholders(string roleUsers)
         {
-            var (id, ftp) = Publish("自动签名.dwg");
+            string name = "自动签名" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".dwg";
+            var (id, ftp) = Publish(name);
 
-            string msg = Page.FileAutoSign(Paras(id) + "{$SignRoleUser|设计@u1001#审核@u1002$}", "");
+            string msg = Page.FileAutoSign(Paras(id) + "{$SignRoleUser|" + roleUsers + "$}", "");
 
-            Assert.Equal("自动签名.dwg", msg);
+            Assert.Equal(name, msg);
             JObject drawing = Drawing(ftp);
             Assert.All(ModelSpace(drawing, "DBText", "SIGN"), t => Assert.Equal("", (string)t["text"]));
             Assert.Equal(new[] { "设计_u1001 152,19", "审核_u1002 152,4" }, ModelSpace(drawing, "BlockReference", "0")
@@ -107,14 +116,27 @@ namespace GARSATO.CoDesign.Tests
                 e => (string)e["text"] == "李工");
         }
 
-        /// <summary>A signing with no signers is answered with its reason; the drawing stays unsigned.</summary>
+        /// <summary>Countersigning roles go to their "{Sigu<n>}" slots; a role with no slot is passed over.</summary>
         [Fact]
-        public void FileAutoSignWithoutSignersLeavesTheDrawing()
+        public void FileAutoSignCountersignsTheRolesThatHaveASlot()
+        {
+            var (id, ftp) = Publish("会签.dwg", "{Sigu1}");
+
+            Assert.Equal("会签.dwg", Page.FileAutoSign(Paras(id) + "{$SignSpecial|给排水@u1002#电气@u1003$}{$SignRoleUser|设计@u1001$}", ""));
+            Assert.Equal(new[] { "给排水_u1002", "设计_u1001" }, ModelSpace(Drawing(ftp), "BlockReference", "0").Select(r => (string)r["block"]).OrderBy(b => b));
+        }
+
+        /// <summary>A signing with no signers, or with a signer whose signature cannot be had, is
+        /// answered with its reason; the drawing stays unsigned.</summary>
+        [Theory]
+        [InlineData("", "没有指定签名人员")]
+        [InlineData("设计@u1001#审核@u9999", "无法读取签名：u9999")]
+        public void FileAutoSignThatCannotSignLeavesTheDrawing(string roleUsers, string reason)
         {
             string name = "未签名" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".dwg";
             var (id, ftp) = Publish(name);
 
-            Assert.Equal("没有指定签名人员", Page.FileAutoSign(Paras(id) + "{$SignRoleUser|$}", ""));
+            Assert.Equal(reason, Page.FileAutoSign(Paras(id) + "{$SignRoleUser|" + roleUsers + "$}", ""));
             Assert.Equal(new[] { "{设计}", "{审核}" }, ModelSpace(Drawing(ftp), "DBText", "SIGN").Select(t => (string)t["text"]));
         }
 
@@ -138,6 +160,29 @@ namespace GARSATO.CoDesign.Tests
 
             Assert.Equal("签名保存成功", Plugin.AnswerMessage());
             Assert.Equal(new[] { "u1001" }, ModelSpace(Drawing(ftp), "BlockReference", "SIGNBLOCK").Select(r => (string)r["block"]));
+            Assert.Equal(3, ModelSpace(Drawing(ftp), "Polyline", "WALL").Count());     // the clear leaves the locked layer
+        }
+
+        /// <summary>A signature that cannot be fetched is shown, and the signing window comes back.</summary>
+        [Fact]
+        public void FileHandSignShowsASignatureThatCannotBeHad()
+        {
+            var (id, _) = Publish("签名不可得.dwg");
+            Assert.Equal("", Page.FileHandSign(Paras(id)));
+            dwgHandSign form = Plugin.WaitForm<dwgHandSign>();
+            string service = config.Instance().ServiceHost;
+            config.Instance().ServiceHost = "http://127.0.0.1:9";      // nothing answers there
+            try
+            {
+                Host.Answer("150,25", "170,15");
+                Task insert = Plugin.Later(() => Plugin.Click(form, "btn_insert"));
+                Assert.Contains("eFileNotFound", Plugin.AnswerMessage());
+                Assert.True(insert.Wait(30000));
+            }
+            finally { config.Instance().ServiceHost = service; }
+            Assert.True(Host.Invoke(() => form.Visible));
+            Assert.Equal(0, Signatures());
+            Plugin.Click(form, "btn_close");
         }
 
         [Fact]

@@ -509,7 +509,7 @@ namespace GARSATO.CoDesign.lib
                 string rootpath = config.Instance().RootFolder;
                 if (rootpath.EndsWith("\\"))
                 {
-                    rootpath.TrimEnd('\\');
+                    rootpath = rootpath.TrimEnd('\\');
                 }
                 // The server's "localpath" is appended directly to the root, so it is expected to
                 // start with a backslash.
@@ -753,7 +753,7 @@ namespace GARSATO.CoDesign.lib
                 string localpath = config.Instance().RootFolder;
                 if (localpath.EndsWith("\\"))
                 {
-                    localpath.TrimEnd('\\');
+                    localpath = localpath.TrimEnd('\\');
                 }
                 localpath += path;
                 if (!localpath.EndsWith("\\"))
@@ -903,7 +903,7 @@ namespace GARSATO.CoDesign.lib
                 string localpath = config.Instance().RootFolder;
                 if (localpath.EndsWith("\\"))
                 {
-                    localpath.TrimEnd('\\');
+                    localpath = localpath.TrimEnd('\\');
                 }
                 localpath += path;
                 if (!localpath.EndsWith("\\"))

@@ -110,11 +110,16 @@ namespace GARSATO.CoDesign.lib
 
                     // The mark is committed to the server only after the upload completes. The
                     // reviewed document is then closed without saving, since its markups already
-                    // live in the uploaded file.
+                    // live in the uploaded file; a refused commit is shown and the document stays.
                     ftp.Upload(ftppath, temp + guidname, () =>
                     {
                         string msg = "";
                         FileHelper.MarkCommit(mr.FileId, mr.FileYear, mr.FileVersion, guidname, ftppath, currentFilename, content, out msg);
+                        if (msg != "")
+                        {
+                            ed.WriteMessage(msg + "\r\n");
+                            return;
+                        }
 
                         ed.WriteMessage("批阅保存成功\r\n");
 
@@ -145,10 +150,15 @@ namespace GARSATO.CoDesign.lib
                 info.Delete();
             }
 
-            using (FileStream stream = info.Create())
+            // A failed download leaves no file, so reading the signature fails as for any
+            // unreadable drawing.
+            if (bytes != null)
             {
-                stream.Write(bytes, 0, bytes.Length);
-                stream.Close();
+                using (FileStream stream = info.Create())
+                {
+                    stream.Write(bytes, 0, bytes.Length);
+                    stream.Close();
+                }
             }
             return localname;
         }
@@ -158,7 +168,8 @@ namespace GARSATO.CoDesign.lib
             var client = new RestClient(url);
             var request = new RestRequest();
             var response = client.Get(request);
-            var content = response.RawBytes;
+            // null when the request failed or the server answered an error page.
+            var content = response.IsSuccessful ? response.RawBytes : null;
             return content;
         }
 
@@ -201,9 +212,9 @@ namespace GARSATO.CoDesign.lib
 
                     using (Transaction tr = db.TransactionManager.StartTransaction())
                     {
-                        // This is a lazy sequence, so the layer is scanned each time it is
-                        // enumerated. It is enumerated again for the SignRoleUser pass below.
-                        var textEntities = GetTextEntitiesOnLayer(db, signLayerName);
+                        // Read into a list at once, so the open-close transaction that scans the
+                        // layer has closed every text before the passes below open them for write.
+                        var textEntities = GetTextEntitiesOnLayer(db, signLayerName).ToList();
 
                         /// 电子会签
                         if (dict.ContainsKey("SignSpecial"))
@@ -305,11 +316,18 @@ namespace GARSATO.CoDesign.lib
 
                                 for (int i = 0; i < objids.Length; i++)
                                 {
+                                    // A role with no "{Sigu<i+1>}" placeholder in the drawing has no
+                                    // slot to sign.
+                                    if (objids[i].IsNull) continue;
                                     var entity = tr.GetObject(objids[i], OpenMode.ForWrite) as DBText;
                                     // The grouped signatures are rotated, and all users of one
                                     // role are placed side by side starting at the placeholder's
                                     // position.
-                                    insertDwgFile(db, objids[i], roleList[i], huiqiandict[roleList[i]].ToArray(), entity.Position, signParas, true);
+                                    if (insertDwgFile(db, objids[i], roleList[i], huiqiandict[roleList[i]].ToArray(), entity.Position, signParas, true).IsNull)
+                                    {
+                                        msg = "无法读取签名：" + string.Join(",", huiqiandict[roleList[i]]);
+                                        return msg;
+                                    }
                                     //将文本清空，留位置
                                     entity.TextString = "";
                                 }
@@ -319,8 +337,8 @@ namespace GARSATO.CoDesign.lib
                         //所有需要插入的
                         var map = new Dictionary<string, string[]>();
                         // SignRoleUser is required. It has the form "role@user#role@user", and
-                        // each role maps to the placeholder text "{role}" with a single user. A
-                        // repeated role makes Dictionary.Add throw.
+                        // each role maps to the placeholder text "{role}" with a single user. Empty
+                        // entries are skipped; a repeated role makes Dictionary.Add throw.
                         var data = dict["SignRoleUser"].ToString();
 
                         if (string.IsNullOrEmpty(data))
@@ -330,6 +348,7 @@ namespace GARSATO.CoDesign.lib
                         }
                         foreach (var item in data.Split('#'))
                         {
+                            if (string.IsNullOrEmpty(item)) continue;
                             var kv = item.Split('@');
                             map.Add("{" + kv[0] + "}", new string[] { kv[1] });
                         }
@@ -348,7 +367,11 @@ namespace GARSATO.CoDesign.lib
                                     {
                                         // The block name is the role without its braces.
                                         // insertDwgFile appends "_" and the user id to it.
-                                        insertDwgFile(db, obj.Id, key.Replace("{", "").Replace("}", ""), map[key], entity.Position, signParas);
+                                        if (insertDwgFile(db, obj.Id, key.Replace("{", "").Replace("}", ""), map[key], entity.Position, signParas).IsNull)
+                                        {
+                                            msg = "无法读取签名：" + string.Join(",", map[key]);
+                                            return msg;
+                                        }
                                         entity.TextString = "";
                                         continue;
                                     }
@@ -431,7 +454,7 @@ namespace GARSATO.CoDesign.lib
                             {//将图块写入签名图层，图层不存在即创建
                                 // Signature blocks go on their own layer so SignClear can find and
                                 // erase them by layer name.
-                                LayerTable blockLayer = (LayerTable)db.LayerTableId.GetObject(OpenMode.ForWrite);
+                                LayerTable blockLayer = (LayerTable)db.LayerTableId.GetObject(OpenMode.ForRead);
                                 if (!blockLayer.Has(config.SignBlockLayerName))
                                 {
                                     using (LayerTableRecord layerRecord = new LayerTableRecord())
@@ -461,8 +484,9 @@ namespace GARSATO.CoDesign.lib
                                     }
                                     catch (System.Exception ex)
                                     {
-                                        msg = ex.Message;
+                                        MessageBox.Show(ex.Message);
                                         File.Delete(signFilePath);
+                                        form.Show();
                                         return;
                                     }
                                     
@@ -561,9 +585,12 @@ namespace GARSATO.CoDesign.lib
                             {
                                 foreach (ObjectId btrId in btr)
                                 {
-                                    Entity ent = (Entity)tr.GetObject(btrId, OpenMode.ForWrite);
+                                    // Opened for write only when on the signature layer: entities
+                                    // on locked layers stay.
+                                    Entity ent = (Entity)tr.GetObject(btrId, OpenMode.ForRead);
                                     if (ent.Layer.Equals(config.SignBlockLayerName, StringComparison.CurrentCultureIgnoreCase))
                                     {
+                                        ent.UpgradeOpen();
                                         ent.Erase();
                                     }
                                 }
@@ -778,7 +805,7 @@ namespace GARSATO.CoDesign.lib
                             using (Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.LockDocument())
                             {
                                 //图层
-                                LayerTable blockLayer = (LayerTable)db.LayerTableId.GetObject(OpenMode.ForWrite);
+                                LayerTable blockLayer = (LayerTable)db.LayerTableId.GetObject(OpenMode.ForRead);
                                 if (!blockLayer.Has(LayerName))
                                 {
                                     using (LayerTableRecord layerRecord = new LayerTableRecord())
@@ -798,7 +825,7 @@ namespace GARSATO.CoDesign.lib
 
                                     var objIds = new ObjectIdCollection();
                                     LayerTable tmpLayerTable;
-                                    tmpLayerTable = tmpDb.LayerTableId.GetObject(OpenMode.ForRead) as LayerTable;
+                                    tmpLayerTable = tr.GetObject(tmpDb.LayerTableId, OpenMode.ForRead) as LayerTable;
                                     BlockTable tmpBlockTable; //获取模型空间中的所有图元
                                     tmpBlockTable = tr.GetObject(tmpDb.BlockTableId, OpenMode.ForRead) as BlockTable;
                                     BlockTableRecord tmpBtr;
@@ -934,7 +961,8 @@ namespace GARSATO.CoDesign.lib
                         }
                         catch
                         {
-                            return blockReferenceId;
+                            // A signature that cannot be read signs nothing: the caller reports it.
+                            return ObjectId.Null;
                         }
 
                         // The block definition is named "<role>_<userid>", so each signer and role
@@ -1046,7 +1074,8 @@ namespace GARSATO.CoDesign.lib
                 using (Transaction tr = destDb.TransactionManager.StartTransaction())
                 {
                     Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
-                    using (Database db = doc.Database)
+                    // The active document's database is only read here; the document keeps it.
+                    Database db = doc.Database;
                     {
                         ObjectIdCollection objIds = GetDbModelSpaceEntities(db);
                         if (objIds.Count > 0) //判断图元数量

@@ -57,20 +57,19 @@ namespace GARSATO.CoDesign.lib
         }
 
         /// <summary>
-        /// async void: the caller cannot await or catch failures, and action runs only after a
-        /// successful download.
+        /// A failure ends the returned task, where the caller may await or catch it; action runs
+        /// when the download ends without an exception.
         /// </summary>
-        internal async void Download(string filepath, string localpath, Action action)
+        internal async Task Download(string filepath, string localpath, Action action)
         {
             await client.DownloadFileAsync(localpath, filepath);
             action?.Invoke();
         }
 
         /// <summary>
-        /// Same async void pattern as Download: exceptions are not seen by the caller and action is
-        /// skipped on failure.
+        /// Same pattern as Download: a failure ends the returned task and action is skipped.
         /// </summary>
-        public async void Upload(string filepath, string localpath ,Action action)
+        public async Task Upload(string filepath, string localpath ,Action action)
         {
             await client.UploadFileAsync(localpath, filepath);
             action?.Invoke();
@@ -97,7 +96,7 @@ namespace GARSATO.CoDesign.lib
             return r;
         }
 
-        internal async void Download(List<string> files, string localpath, Action action)
+        internal async Task Download(List<string> files, string localpath, Action action)
         {
             int r = await client.DownloadFilesAsync(localpath, files, FtpLocalExists.Append, FtpVerify.None, FtpError.None);
             action?.Invoke();
