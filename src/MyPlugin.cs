@@ -27,8 +27,9 @@ namespace GARSATO.CoDesign
 
         void Autodesk.AutoCAD.Runtime.IExtensionApplication.Initialize()
         {
-            // .Result blocks AutoCAD's load thread until the pipe answers. Connect has no timeout,
-            // so if the server exists but never replies, loading waits indefinitely.
+            // .Result blocks AutoCAD's load thread until the pipe answers. Connect gives up after
+            // 5 seconds when no login program is running; if one connects but never replies,
+            // loading waits indefinitely.
             string result = _Pipe("login").Result;
             // Any answer other than "true" (case-insensitive), including an empty string from a
             // failed connect, skips all menu and panel setup.
@@ -41,9 +42,8 @@ namespace GARSATO.CoDesign
             // 遍历app.MenuGroups.Item(0)菜单项, 检查是否添加过菜单
             for (int i = 0; i < app.MenuGroups.Item(0).Menus.Count; i++)
             {
-                // The duplicate check looks for a fixed name, while the menu added below is titled
-                // with the user name.
-                if(app.MenuGroups.Item(0).Menus.Item(i).Name == "我的菜单Com")
+                // The menu added below is titled with the user name.
+                if(app.MenuGroups.Item(0).Menus.Item(i).Name == "协作工具：" + UserHelper.GetUserName())
                 {
                     return;
                 }
@@ -112,7 +112,7 @@ namespace GARSATO.CoDesign
                 // 连接服务端
                 try
                 {
-                    pipeClient.Connect();
+                    pipeClient.Connect(5000);
                 }
                 catch
                 {

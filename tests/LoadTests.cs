@@ -1,6 +1,7 @@
 using AcadHost;
 using Autodesk.AutoCAD.Interop;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GARSATO.CoDesign.Tests
@@ -29,14 +30,17 @@ namespace GARSATO.CoDesign.Tests
                 Enumerable.Range(0, Plugin.Palette("工作面板").Count).Select(i => Plugin.Palette("工作面板")[i].Name));
         }
 
-        [Fact]
-        public void RefusedSignInAddsNothing()
+        /// <summary>The login program answers "false", or none runs: loading gives up and adds nothing.</summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SignInNotGivenAddsNothing(bool loginRuns)
         {
             Plugin.Start();
             int menus = Host.AcadApplication.MenuBar.Count;
             int palettes = Host.PaletteSets.Count(p => p.Visible);
-            Plugin.Login(refuse: true);
-            Host.Initialize();
+            if (loginRuns) Plugin.Login(refuse: true);
+            Assert.True(Task.Run(() => Host.Initialize()).Wait(30000), "loading waits for the login program");
             Assert.Equal(menus, Host.AcadApplication.MenuBar.Count);
             Assert.Equal(palettes, Host.PaletteSets.Count(p => p.Visible));
         }

@@ -307,7 +307,8 @@ namespace GARSATO.CoDesign.Tests
             click = Click(NodeMenu(id.ToString(), 1, FILE, pid, "checkout", "签出图.dwg"), "发布版本");
             FileCommit commit = Plugin.WaitForm<FileCommit>();
             Fill(commit, "txt_content", "加了说明");
-            Plugin.Click(commit, "btn_ok");
+            // OK hands the commit to a pool thread: the window is free at once, with no outcome yet.
+            Assert.Null(Host.Invoke(() => { Plugin.Find<Button>(commit, "btn_ok").PerformClick(); return commit.ReturnMsg; }));
             Done(click);
             Assert.Equal(1, Count("fnChangeFileState('" + dir + "','" + id + "','');"));
             JToken newest = Api("/file/GetFileVersions", "fileId", id.ToString())["versions"][0];

@@ -101,6 +101,30 @@ namespace GARSATO.CoDesign.Tests
             Drawings.Close(doc);
         }
 
+        /// <summary>A line height that is not a number is refused and the dialog stays; a drawing with no
+        /// remark layer gets one.</summary>
+        [Fact]
+        public void RemarkDialogRefusesNonNumberAndMakesRemarkLayer()
+        {
+            Plugin.Start();
+            Document doc = Host.Invoke(() => Application.DocumentManager.Add(null));
+            Task run = Plugin.Run("esmisRemarkLE", "10,10", "30,30");
+            var form = Plugin.WaitForm<esmisRemarkHnd>();
+            InDialog(run, form, () =>
+            {
+                var height = Plugin.Find<TextBox>(form, "txt_lineheight");
+                Host.Invoke(() => height.Text = "a");
+                Assert.Equal("", Host.Invoke(() => height.Text));
+                Task ok = Plugin.Later(() => Plugin.Click(form, "btn_ok"));
+                Assert.Equal("请输入数字。", Plugin.AnswerMessage());
+                Assert.True(ok.Wait(30000) && Host.Invoke(() => form.Visible));
+                Host.Invoke(() => height.Text = "1.5");
+                Plugin.Click(form, "btn_ok");
+            });
+            Assert.Equal(Layer, Assert.Single(Drawings.Entities(doc)).Layer);
+            Drawings.Close(doc);
+        }
+
         [Fact]
         public void RemarkCancelDialogDrawsNothing()
         {
@@ -170,6 +194,28 @@ namespace GARSATO.CoDesign.Tests
             Assert.Equal(all, shown);
         }
 
+        /// <summary>A mark the web service refuses is reported, and the drawing stays open under review.</summary>
+        [Fact]
+        public void RemarkSaveRefusedByServiceKeepsDrawing()
+        {
+            Plugin.Start();
+            Document doc = Drawings.Open();
+            string path = Host.Invoke(() => doc.Database.Filename);
+            Drawings.Close(doc);
+            Host.Invoke(() => DwgHelper.OpenDwgRemark(11, 2025, 99, path));
+            doc = Host.Invoke(() => Application.DocumentManager.MdiActiveDocument);
+            try
+            {
+                DrawMark("esmisRemarkLE", new[] { "5,5", "20,20" }, "不存在的版本");
+                int start = Host.Output.Length;
+                Host.Execute("esmisRemarkSave");
+                Plugin.Until(() => Host.Output.Substring(start).Contains("版本不存在：2025年 第99版"));
+                Assert.DoesNotContain("批阅保存成功", Host.Output.Substring(start));
+                Assert.True(Host.Invoke(() => Application.DocumentManager.Contains(doc)));
+            }
+            finally { Drawings.Close(doc); }
+        }
+
         [Fact]
         public void RemarkSaveRefusesDrawingNotUnderReview()
         {
@@ -184,10 +230,10 @@ namespace GARSATO.CoDesign.Tests
         public void RemarkCancelMenuErasesRemarkLayerOnly()
         {
             Plugin.Start();
-            Document doc = Drawings.Open(new object[] { Drawings.Text("0", "保留"), Drawings.Text(Layer, "模型空间批阅") },
+            Document doc = Drawings.Open(new object[] { Drawings.Text("0", "保留"), Drawings.Text(Layer, "模型空间批阅"), Drawings.Text("锁定", "锁定层") },
                 new object[] { Drawings.Text(Layer, "图纸空间批阅") });
             Host.Execute("撤销批阅");
-            Assert.Equal(new[] { "保留" }, Drawings.Entities(doc).Select(e => ((DBText)e).TextString));
+            Assert.Equal(new[] { "保留", "锁定层" }, Drawings.Entities(doc).Select(e => ((DBText)e).TextString));
             Drawings.Close(doc);
         }
     }
@@ -197,14 +243,14 @@ namespace GARSATO.CoDesign.Tests
     {
         public static object Text(string layer, string text) => new { type = "DBText", layer, text, position = new[] { 0, 0, 0 } };
 
-        /// <summary>Writes a drawing with layers "0" and "批阅" and opens it (it becomes the active one).</summary>
+        /// <summary>Writes a drawing with layers "0", "批阅" and the locked "锁定" and opens it (it becomes the active one).</summary>
         public static Document Open(object[] model = null, object[] paper = null)
         {
             string path = Path.Combine(Path.GetTempPath(), "drawing-" + Guid.NewGuid() + ".dwg");
             File.WriteAllText(path, JsonConvert.SerializeObject(new
             {
                 format = "acad-stub-drawing 1",
-                layers = new[] { new { name = "0" }, new { name = "批阅" } },
+                layers = new[] { new { name = "0", locked = false }, new { name = "批阅", locked = false }, new { name = "锁定", locked = true } },
                 blocks = new[]
                 {
                     new { name = BlockTableRecord.ModelSpace, layout = true, entities = model ?? new object[0] },

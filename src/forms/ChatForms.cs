@@ -46,8 +46,14 @@ namespace GARSATO.CoDesign.forms
             {
                 progressBar1.Value = (int)x.Progress;
             });
-            string msg;
-            FileHelper.FileCommit(FileCheckoutRecord, txt_content.Text.Trim(), tempfiles, cts, progress, out msg);
+            string content = txt_content.Text.Trim();
+            // The commit runs on a pool thread, so the window stays responsive and the bar moves.
+            string msg = await System.Threading.Tasks.Task.Run(() =>
+            {
+                string commitMsg;
+                FileHelper.FileCommit(FileCheckoutRecord, content, tempfiles, cts, progress, out commitMsg);
+                return commitMsg;
+            });
             // Callers read the outcome from ReturnMsg; it stays null if the dialog is cancelled.
             ReturnMsg = msg;
             Close();

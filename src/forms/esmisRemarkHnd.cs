@@ -52,9 +52,13 @@ namespace GARSATO.CoDesign.forms
             Color selectColor = pnl_color.BackColor;
             string text = txt_content.Text;//批阅内容
             // Both numeric fields are parsed with the current culture. Text that cannot be read as
-            // a number throws here, before the transaction opens.
-            double lineheight = Convert.ToDouble(txt_lineheight.Text.Trim());
-            double arcLength = Convert.ToDouble(txt_arcLength.Text.Trim());
+            // a number is refused here, before the transaction opens, and the dialog stays open.
+            double lineheight, arcLength;
+            if (!double.TryParse(txt_lineheight.Text.Trim(), out lineheight) || !double.TryParse(txt_arcLength.Text.Trim(), out arcLength))
+            {
+                MessageBox.Show("请输入数字。");
+                return;
+            }
             double textheight = 4.0;
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
@@ -91,9 +95,8 @@ namespace GARSATO.CoDesign.forms
                         textheight = mlStyle.TextHeight;
                     }
                 }
-                // The layer table is opened for write here, so UpgradeOpen below finds it already
-                // writable.
-                LayerTable layerTable = db.LayerTableId.GetObject(OpenMode.ForWrite) as LayerTable;
+                // The layer table is opened for read here; UpgradeOpen below makes it writable.
+                LayerTable layerTable = db.LayerTableId.GetObject(OpenMode.ForRead) as LayerTable;
                 if (!layerTable.Has(LayerName))
                 {
                     using (LayerTableRecord layerTableRecord = new LayerTableRecord())
@@ -212,9 +215,9 @@ namespace GARSATO.CoDesign.forms
 
         private void txt_lineheight_TextChanged(object sender, EventArgs e)
         {
-            // A value that cannot be parsed and is not all digits has its word characters removed.
-            // Letters and digits go, so "2a" becomes empty, while punctuation stays. The filtered
-            // text is written back, which fires this handler again on the new value.
+            // A value that cannot be parsed and is not all digits keeps only its digits and points,
+            // so "2a" becomes "2". The filtered text is written back, which fires this handler
+            // again on the new value.
             string doubleText = txt_lineheight.Text.Trim();
             try
             {
@@ -225,7 +228,7 @@ namespace GARSATO.CoDesign.forms
                 bool flag = System.Text.RegularExpressions.Regex.IsMatch(doubleText, @"^\d+$");
                 if (!flag)
                 {
-                    doubleText = System.Text.RegularExpressions.Regex.Replace(doubleText, @"\w", "");
+                    doubleText = System.Text.RegularExpressions.Regex.Replace(doubleText, @"[^\d.]", "");
                     txt_lineheight.Text = doubleText;
                 }
             }
@@ -304,16 +307,21 @@ namespace GARSATO.CoDesign.forms
             else
             {
                 Color color = colors[e.Index - 1];
-                SolidBrush b = new SolidBrush(color);
                 Graphics g = e.Graphics;
                 Rectangle rect = e.Bounds;
                 rect.Inflate(-2, -2);
                 // The swatch is a box 20 pixels wide on the left of the item, and the name starts
                 // 22 pixels in, just past it.
                 Rectangle colorRect = new Rectangle(rect.Location, new Size(20, rect.Height));
-                g.DrawRectangle(new Pen(e.ForeColor), colorRect);
-                g.FillRectangle(b, colorRect);
-                g.DrawString(ColorToChineseString(color), new Font("宋体", 9f), new SolidBrush(e.ForeColor), rect.X + 22, rect.Y);
+                using (SolidBrush b = new SolidBrush(color))
+                using (Pen pen = new Pen(e.ForeColor))
+                using (Font font = new Font("宋体", 9f))
+                using (SolidBrush textBrush = new SolidBrush(e.ForeColor))
+                {
+                    g.DrawRectangle(pen, colorRect);
+                    g.FillRectangle(b, colorRect);
+                    g.DrawString(ColorToChineseString(color), font, textBrush, rect.X + 22, rect.Y);
+                }
             }
         }
         /// <summary>
@@ -429,7 +437,7 @@ namespace GARSATO.CoDesign.forms
                 bool flag = System.Text.RegularExpressions.Regex.IsMatch(doubleText, @"^\d+$");
                 if (!flag)
                 {
-                    doubleText = System.Text.RegularExpressions.Regex.Replace(doubleText, @"\w", "");
+                    doubleText = System.Text.RegularExpressions.Regex.Replace(doubleText, @"[^\d.]", "");
                     txt_arcLength.Text = doubleText;
                 }
             }

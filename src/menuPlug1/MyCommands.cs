@@ -230,9 +230,14 @@ namespace menuPlug1
             // picked.
             int color = 1;
             PromptPointResult pr = ed.GetPoint("请选择起点");
+            // Esc at the first point cancels the command.
+            if (pr.Status != PromptStatus.OK)
+            {
+                return;
+            }
             System.Collections.Generic.List<Point3d> points = new System.Collections.Generic.List<Point3d>();
             // Points are collected until a prompt returns anything other than OK, such as Esc; the
-            // list may therefore hold zero or one point.
+            // list may therefore hold a single point.
             while (pr.Status == PromptStatus.OK)
             {
                 points.Add(pr.Value);
@@ -288,9 +293,11 @@ namespace menuPlug1
                         {
                             foreach (ObjectId entId in btr)
                             {
-                                Entity ent = (Entity)tr.GetObject(entId, OpenMode.ForWrite);
+                                // Opened for write only when on the remark layer: entities on locked layers stay.
+                                Entity ent = (Entity)tr.GetObject(entId, OpenMode.ForRead);
                                 if (ent.Layer.Equals(GARSATO.CoDesign.lib.config.RemarkLayerName, StringComparison.CurrentCultureIgnoreCase))
                                 {
+                                    ent.UpgradeOpen();
                                     ent.Erase();
                                 }
                             }
@@ -311,6 +318,12 @@ namespace menuPlug1
                 Editor ed = doc.Editor;
                 ed.WriteMessage("DEBUG");
             }
+            // The palette set made by the first run is shown again by the next ones.
+            if (debugPalette != null)
+            {
+                debugPalette.Visible = true;
+                return;
+            }
 
             // 创建 PaletteSet
             var paletteSet = new Autodesk.AutoCAD.Windows.PaletteSet("DEBUG", Guid.NewGuid());
@@ -319,19 +332,21 @@ namespace menuPlug1
             paletteSet.Size = new System.Drawing.Size(400, 400);
             paletteSet.MinimumSize = new System.Drawing.Size(400, 400);
             paletteSet.Style = Autodesk.AutoCAD.Windows.PaletteSetStyles.Snappable | Autodesk.AutoCAD.Windows.PaletteSetStyles.ShowPropertiesMenu | Autodesk.AutoCAD.Windows.PaletteSetStyles.ShowCloseButton;
-            paletteSet.DockEnabled = Autodesk.AutoCAD.Windows.DockSides.Left;
+            paletteSet.DockEnabled = Autodesk.AutoCAD.Windows.DockSides.Left | Autodesk.AutoCAD.Windows.DockSides.Right;
             // 将UserControl添加到PaletteSet
             userControl1.Dock = System.Windows.Forms.DockStyle.Fill;
             paletteSet.Add("DEBUG控件", userControl1);
             paletteSet.Activate(0);
             paletteSet.Visible = true;
-            // The set is docked to the right even though only left docking is enabled above.
             paletteSet.Dock = Autodesk.AutoCAD.Windows.DockSides.Right;
             // Hiding and then showing the palette again makes AutoCAD apply the new dock position
             // and refresh the layout.
             paletteSet.Visible = false;
             paletteSet.Visible = true;
+            debugPalette = paletteSet;
         }
+
+        private static Autodesk.AutoCAD.Windows.PaletteSet debugPalette;
     }
 
 }
