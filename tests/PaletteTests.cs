@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GARSATO.CoDesign.Tests
 {
-    /// <summary>Job 10: the work palette's task and resource pages, tasks opened in the details
+    /// <summary>The work palette's task and resource pages, tasks opened in the details
     /// palette, the project tab's start-up; and the task menus' rules (MenuHelper).</summary>
     public class PaletteTests
     {

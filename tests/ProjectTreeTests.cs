@@ -18,7 +18,7 @@ using Xunit;
 
 namespace GARSATO.CoDesign.Tests
 {
-    /// <summary>Job 9: acting as the project tree page (ProjectPage, TreeHelper.GetTreeNodeMenu) and as the user.</summary>
+    /// <summary>Acting as the project tree page (ProjectPage, TreeHelper.GetTreeNodeMenu) and as the user.</summary>
     public class ProjectTreeTests : IDisposable
     {
         const int PROJECT = 0, WBSNODE = 1, FOLDER = 2, DIR = 3, FILE = 4, SECFOLDER = 6, PHASE = 7;

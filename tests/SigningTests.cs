@@ -16,7 +16,7 @@ using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace GARSATO.CoDesign.Tests
 {
-    /// <summary>Job 11: the details page hands signing work to the plug-in (RighterPage). Each test
+    /// <summary>The details page hands signing work to the plug-in (RighterPage). Each test
     /// signs its own copy of file 11's newest drawing, published in a directory of its own under dir 1.</summary>
     public class SigningTests
     {
