@@ -70,11 +70,11 @@ namespace GARSATO.CoDesign
             // 创建 PaletteSet
             ps.DockEnabled = DockSides.Right;
             ps.Style = PaletteSetStyles.SingleRowDock | PaletteSetStyles.UsePaletteNameAsTitleForSingle | PaletteSetStyles.Snappable | PaletteSetStyles.ShowCloseButton | PaletteSetStyles.ShowAutoHideButton | PaletteSetStyles.ShowPropertiesMenu;
-            // The details form keeps a reference to the task panel; both are static, so they are
+            // The details panel keeps a reference to the task panel; both are static, so they are
             // created before this line runs.
-            form.TaskPanel = controller_task;
-            form.Dock = System.Windows.Forms.DockStyle.Fill;
-            ps.Add("详细信息", form);
+            controller_righter.TaskPanel = controller_task;
+            controller_righter.Dock = System.Windows.Forms.DockStyle.Fill;
+            ps.Add("详细信息", controller_righter);
             ps.Visible = false;
             // The palette is resized and docked after it is hidden, so it is already sized and
             // placed when showForm first makes it visible.
@@ -184,7 +184,7 @@ namespace GARSATO.CoDesign
             }
             ps.Size = new System.Drawing.Size(840, 100);
             ps.Dock = DockSides.Right;
-            form.Href(url);
+            controller_righter.Href(url);
         }
 
         internal static void showLeft()
@@ -206,7 +206,7 @@ namespace GARSATO.CoDesign
         /// and controllers are static so the static command helpers can reach them.
         /// </summary>
         private Autodesk.AutoCAD.Interop.AcadApplication app = Autodesk.AutoCAD.ApplicationServices.Application.AcadApplication as Autodesk.AutoCAD.Interop.AcadApplication;
-        private static GARSATO.CoDesign.controllers.righter form = new GARSATO.CoDesign.controllers.righter();
+        private static GARSATO.CoDesign.controllers.righter controller_righter = new GARSATO.CoDesign.controllers.righter();
         /// <summary>
         /// The project controller receives the details palette set, so it must be declared after ps
         /// so that ps is already set when this runs.
@@ -230,9 +230,9 @@ namespace GARSATO.CoDesign
             }
         }
 
-        internal static void esmisRemarkHnd(List<Point3d> points, Point3d point2)
+        internal static void esmisRemarkHnd(List<Point3d> points, Point3d point3)
         {
-            GARSATO.CoDesign.forms.esmisRemarkHnd form = new GARSATO.CoDesign.forms.esmisRemarkHnd(points, point2);
+            GARSATO.CoDesign.forms.esmisRemarkHnd form = new GARSATO.CoDesign.forms.esmisRemarkHnd(points, point3);
             if (form.ShowDialog() == DialogResult.OK)
             {
             }

@@ -18,7 +18,7 @@ namespace menuPlug1
 
         [CommandMethod("ttt", "MyCommand", "MyCommandLocal", CommandFlags.Modal)]
 
-        public void ttt()
+        public void MyCommand()
 
         {
 
@@ -94,13 +94,13 @@ namespace menuPlug1
             PromptResult pr = ed.GetString("请输入地址");
             if (pr.Status == PromptStatus.OK)
             {
-                Document doccc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                Document activeDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
-                if (doccc != null)
+                if (activeDoc != null)
                 {
-                    Editor edddd = doccc.Editor;
+                    Editor activeEd = activeDoc.Editor;
                     string address = pr.StringResult;
-                    edddd.WriteMessage(address);
+                    activeEd.WriteMessage(address);
                     GARSATO.CoDesign.MyPlugin.showForm(address);
                 }
             }
@@ -122,20 +122,20 @@ namespace menuPlug1
             PromptPointResult pr = ed.GetPoint("\n请选择起点");
             if (pr.Status == PromptStatus.OK)
             {
-                Document doccc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                Document activeDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
-                if (doccc != null)
+                if (activeDoc != null)
                 {
-                    Editor edddd = doccc.Editor;
+                    Editor activeEd = activeDoc.Editor;
                     Point3d point1 = pr.Value;
-                    edddd.WriteMessage(point1.ToString() + "\n");
+                    activeEd.WriteMessage(point1.ToString() + "\n");
                     // The second point is read from the active document again, not through the
                     // editor captured earlier.
                     pr = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.GetPoint("\n请选择终点");
                     if (pr.Status == PromptStatus.OK)
                     {
                         Point3d point2 = pr.Value;
-                        edddd.WriteMessage(point2.ToString() + "\n");
+                        activeEd.WriteMessage(point2.ToString() + "\n");
                         GARSATO.CoDesign.MyPlugin.esmisRemarkLE(point1, point2);
                     }
                 }
@@ -153,25 +153,25 @@ namespace menuPlug1
             PromptPointResult pr = ed.GetPoint("\n请选择左上顶点");
             if (pr.Status == PromptStatus.OK)
             {
-                Document doccc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                Document activeDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
-                if (doccc != null)
+                if (activeDoc != null)
                 {
-                    Editor edddd = doccc.Editor;
+                    Editor activeEd = activeDoc.Editor;
                     Point3d point1 = pr.Value;
-                    edddd.WriteMessage(point1.ToString() + "\n");
+                    activeEd.WriteMessage(point1.ToString() + "\n");
                     pr = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.GetPoint("\n请选择右下顶点");
                     if (pr.Status == PromptStatus.OK)
                     {
                         Point3d point2 = pr.Value;
-                        edddd.WriteMessage(point2.ToString() + "\n");
+                        activeEd.WriteMessage(point2.ToString() + "\n");
                         // The third point marks where the text goes; a cancel at any of the three
                         // prompts ends the command without opening the form.
                         pr = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.GetPoint("\n请选择文本所在位置");
                         if (pr.Status == PromptStatus.OK)
                         {
                             Point3d point3 = pr.Value;
-                            edddd.WriteMessage(point3.ToString() + "\n");
+                            activeEd.WriteMessage(point3.ToString() + "\n");
                             GARSATO.CoDesign.MyPlugin.esmisRemarkREC(point1, point2, point3);
                         }
                     }
@@ -189,23 +189,23 @@ namespace menuPlug1
             PromptPointResult pr = ed.GetPoint("\n请选择左上顶点");
             if (pr.Status == PromptStatus.OK)
             {
-                Document doccc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                Document activeDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
-                if (doccc != null)
+                if (activeDoc != null)
                 {
-                    Editor edddd = doccc.Editor;
+                    Editor activeEd = activeDoc.Editor;
                     Point3d point1 = pr.Value;
-                    edddd.WriteMessage(point1.ToString() + "\n");
+                    activeEd.WriteMessage(point1.ToString() + "\n");
                     pr = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.GetPoint("\n请选择右下顶点");
                     if (pr.Status == PromptStatus.OK)
                     {
                         Point3d point2 = pr.Value;
-                        edddd.WriteMessage(point2.ToString() + "\n");
+                        activeEd.WriteMessage(point2.ToString() + "\n");
                         pr = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.GetPoint("\n请选择文本所在位置");
                         if (pr.Status == PromptStatus.OK)
                         {
                             Point3d point3 = pr.Value;
-                            edddd.WriteMessage(point3.ToString() + "\n");
+                            activeEd.WriteMessage(point3.ToString() + "\n");
                             GARSATO.CoDesign.MyPlugin.esmisRemarkCir(point1, point2, point3);
                         }
                     }
@@ -310,7 +310,7 @@ namespace menuPlug1
         }
 
         [CommandMethod("esmis", "ESMISDEBUG", "ESMISDEBUG", CommandFlags.Modal)]
-        public void esmis()
+        public void ESMISDEBUG()
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc != null)
@@ -328,14 +328,14 @@ namespace menuPlug1
             // 创建 PaletteSet
             var paletteSet = new Autodesk.AutoCAD.Windows.PaletteSet("DEBUG", Guid.NewGuid());
 
-            GARSATO.CoDesign.controllers.debug userControl1 = new GARSATO.CoDesign.controllers.debug();
+            GARSATO.CoDesign.controllers.debug debugControl = new GARSATO.CoDesign.controllers.debug();
             paletteSet.Size = new System.Drawing.Size(400, 400);
             paletteSet.MinimumSize = new System.Drawing.Size(400, 400);
             paletteSet.Style = Autodesk.AutoCAD.Windows.PaletteSetStyles.Snappable | Autodesk.AutoCAD.Windows.PaletteSetStyles.ShowPropertiesMenu | Autodesk.AutoCAD.Windows.PaletteSetStyles.ShowCloseButton;
             paletteSet.DockEnabled = Autodesk.AutoCAD.Windows.DockSides.Left | Autodesk.AutoCAD.Windows.DockSides.Right;
             // 将UserControl添加到PaletteSet
-            userControl1.Dock = System.Windows.Forms.DockStyle.Fill;
-            paletteSet.Add("DEBUG控件", userControl1);
+            debugControl.Dock = System.Windows.Forms.DockStyle.Fill;
+            paletteSet.Add("DEBUG控件", debugControl);
             paletteSet.Activate(0);
             paletteSet.Visible = true;
             paletteSet.Dock = Autodesk.AutoCAD.Windows.DockSides.Right;
