@@ -45,7 +45,7 @@ namespace GARSATO.CoDesign.forms
             get;
             internal set;
         }
-        private string str = lib.config.Instance().BadChars;
+        private string badChars = lib.config.Instance().BadChars;
         private IContainer components = null;
         public AddTreeNode()
         {
@@ -60,9 +60,9 @@ namespace GARSATO.CoDesign.forms
             {
                 err("请输入目录名");
             }
-            else if(dirname.Where(c => str.Contains(c)).Any())
+            else if(dirname.Where(c => badChars.Contains(c)).Any())
             {
-                err("目录中不能包含下列字符：" + str);
+                err("目录中不能包含下列字符：" + badChars);
             }
             else
             {
@@ -125,9 +125,9 @@ namespace GARSATO.CoDesign.forms
             string dirname = txt_dirname.Text.Trim();
             // This only shows or hides the message and never sets e.Cancel, so focus can still
             // leave with a bad name.
-            if (dirname.Where(c => str.Contains(c)).Any())
+            if (dirname.Where(c => badChars.Contains(c)).Any())
             {
-                err("目录中不能包含下列字符：" + str);
+                err("目录中不能包含下列字符：" + badChars);
             }
             else
             {

@@ -39,10 +39,10 @@ namespace GARSATO.CoDesign.forms
         private ColorDialog colorDialog1;
         private Panel pnl_color;
 
-        public esmisRemarkHnd(System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> points, Autodesk.AutoCAD.Geometry.Point3d point2)
+        public esmisRemarkHnd(System.Collections.Generic.List<Autodesk.AutoCAD.Geometry.Point3d> points, Autodesk.AutoCAD.Geometry.Point3d point3)
         {
             this.Points = points;
-            this.Point3 = point2;
+            this.Point3 = point3;
             InitializeComponent();
             bindColor();
             comboBox2.Items.AddRange(FileHelper.GetFIleMarkContents());
@@ -225,8 +225,8 @@ namespace GARSATO.CoDesign.forms
             }
             catch
             {
-                bool flag = System.Text.RegularExpressions.Regex.IsMatch(doubleText, @"^\d+$");
-                if (!flag)
+                bool allDigits = System.Text.RegularExpressions.Regex.IsMatch(doubleText, @"^\d+$");
+                if (!allDigits)
                 {
                     doubleText = System.Text.RegularExpressions.Regex.Replace(doubleText, @"[^\d.]", "");
                     txt_lineheight.Text = doubleText;
@@ -434,8 +434,8 @@ namespace GARSATO.CoDesign.forms
             }
             catch
             {
-                bool flag = System.Text.RegularExpressions.Regex.IsMatch(doubleText, @"^\d+$");
-                if (!flag)
+                bool allDigits = System.Text.RegularExpressions.Regex.IsMatch(doubleText, @"^\d+$");
+                if (!allDigits)
                 {
                     doubleText = System.Text.RegularExpressions.Regex.Replace(doubleText, @"[^\d.]", "");
                     txt_arcLength.Text = doubleText;
