@@ -95,8 +95,8 @@ namespace GARSATO.CoDesign.lib
             ApiHelper apiClient = new ApiHelper();
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             string result = apiClient.Post("/file/GetMarkContent", dictionary).Result;
-            List<string> ter = JsonConvert.DeserializeObject<List<string>>(result);
-            final.AddRange(ter);
+            List<string> contents = JsonConvert.DeserializeObject<List<string>>(result);
+            final.AddRange(contents);
             return final.ToArray();
         }
 
@@ -770,8 +770,8 @@ namespace GARSATO.CoDesign.lib
 
                 FileInfo fileInfo = new FileInfo(localpath + filename);
 
-                bool flag2 = false;
-                bool flag3 = false;
+                bool fileInUse = false;
+                bool download = false;
                 if (fileInfo.Exists)
                 {
                     try
@@ -782,13 +782,13 @@ namespace GARSATO.CoDesign.lib
                         FileStream fs = File.Open(localpath + filename, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
 
                         fs.Close();
-                        flag2 = false;
+                        fileInUse = false;
                     }
                     catch
                     {
-                        flag2 = true;
+                        fileInUse = true;
                     }
-                    if (flag2)
+                    if (fileInUse)
                     {
                         // The file is locked, so it is most likely open already. Nothing more is
                         // done and no message is set.
@@ -797,17 +797,17 @@ namespace GARSATO.CoDesign.lib
                     DialogResult msgResult = MessageBox.Show("该文件在工作区已存在，是否需要重新下载该文件？", "", MessageBoxButtons.YesNo);
                     if (msgResult == DialogResult.Yes)
                     {
-                        flag3 = true;
+                        download = true;
                     }
 
 
                 }
                 else
                 {
-                    flag3 = true;
+                    download = true;
                 }
 
-                if (flag3)
+                if (download)
                 {
 
                     FtpHelper fh = new FtpHelper();

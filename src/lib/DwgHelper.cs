@@ -430,7 +430,7 @@ namespace GARSATO.CoDesign.lib
             // Every inserted signature id is pushed onto this stack, so SignBack removes the most
             // recent one first. The stack's count also tells SignClose whether there are unsaved
             // insertions.
-            Stack<ObjectId> queue = new Stack<ObjectId>();
+            Stack<ObjectId> insertedIds = new Stack<ObjectId>();
             form.SignInsert += new dwgHandSign.delegateEvent(() =>
             {
                 var userid = form.SelectUserId;
@@ -516,7 +516,7 @@ namespace GARSATO.CoDesign.lib
                                         blockReference.MoveStretchPointsAt(new IntegerCollection(0), new Vector3d(0, blockReference.Bounds.Value.MinPoint.Y - blockReference.Bounds.Value.MaxPoint.Y, 0));
                                         ObjectId curId = acBlkTblRec.AppendEntity(blockReference);
                                         tr.AddNewlyCreatedDBObject(blockReference, true);
-                                        queue.Push(curId);
+                                        insertedIds.Push(curId);
                                     }
                                 }
                                 try
@@ -544,13 +544,13 @@ namespace GARSATO.CoDesign.lib
 
             form.SignBack += new dwgHandSign.delegateEvent(() =>
             {
-                if (queue.Count > 0)
+                if (insertedIds.Count > 0)
                 {
                     using (Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.LockDocument())
                     {
                         using (Transaction tr = doc.TransactionManager.StartTransaction())
                         {
-                            var id = queue.Pop();
+                            var id = insertedIds.Pop();
                             var entity = (Entity)tr.GetObject(id, OpenMode.ForWrite);
                             if (entity != null)
                                 entity.Erase();
@@ -564,7 +564,7 @@ namespace GARSATO.CoDesign.lib
 
             form.SignClear += new dwgHandSign.delegateEvent(() =>
             {
-                queue.Clear();
+                insertedIds.Clear();
                 using (Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.LockDocument())
                 {
                     using (Transaction tr = doc.TransactionManager.StartTransaction())
@@ -607,7 +607,7 @@ namespace GARSATO.CoDesign.lib
             {
                 // Closing with nothing inserted discards the document at once. Otherwise the user
                 // must confirm abandoning the inserted signatures.
-                if (queue.Count == 0)
+                if (insertedIds.Count == 0)
                 {
                     doc.CloseAndDiscard();
                     form.Close();
@@ -677,22 +677,22 @@ namespace GARSATO.CoDesign.lib
                                 FileInfo fileinfo = new FileInfo(relativepath);
                                 if (fileinfo.Exists) //存在这个文件
                                 {
-                                    string param1 = Guid.NewGuid().ToString();
+                                    string guid = Guid.NewGuid().ToString();
                                     // The referenced file is copied into the shared temp folder
                                     // under a GUID name. The original name and stored path are
                                     // kept in refname and originalpath.
-                                    var param2 = Path.GetTempPath() + "GARSATO_Temps\\" + param1 + fileinfo.Extension;
-                                    File.Copy(fileinfo.FullName, param2, true);
-                                    FileInfo infoNew = new FileInfo(param2);
+                                    var tempPath = Path.GetTempPath() + "GARSATO_Temps\\" + guid + fileinfo.Extension;
+                                    File.Copy(fileinfo.FullName, tempPath, true);
+                                    FileInfo infoNew = new FileInfo(tempPath);
 
                                     UploadFile file = new UploadFile();
                                     file.refname = fileinfo.Name;
-                                    file.filename = param1 + fileinfo.Extension;
+                                    file.filename = guid + fileinfo.Extension;
                                     file.filerefs = null;
                                     file.filesize = fileinfo.Length;
                                     file.filetype = fileinfo.Extension;
                                     file.guidname = "";
-                                    file.filelocalpath = param2;
+                                    file.filelocalpath = tempPath;
                                     file.originalpath = btr.PathName;
                                     list.Add(file);
                                 }
@@ -702,19 +702,19 @@ namespace GARSATO.CoDesign.lib
                                     fileinfo = new FileInfo(currentDir.FullName + "\\" + fileinfo.Name);
                                     if (fileinfo.Exists)
                                     {
-                                        string param1 = Guid.NewGuid().ToString();
-                                        var param2 = Path.GetTempPath() + "GARSATO_Temps\\" + param1 + fileinfo.Extension;
-                                        File.Copy(fileinfo.FullName, param2, true);
-                                        FileInfo infoNew = new FileInfo(param2);
+                                        string guid = Guid.NewGuid().ToString();
+                                        var tempPath = Path.GetTempPath() + "GARSATO_Temps\\" + guid + fileinfo.Extension;
+                                        File.Copy(fileinfo.FullName, tempPath, true);
+                                        FileInfo infoNew = new FileInfo(tempPath);
 
                                         UploadFile file = new UploadFile();
                                         file.refname = fileinfo.Name;
-                                        file.filename = param1 + fileinfo.Extension;
+                                        file.filename = guid + fileinfo.Extension;
                                         file.filerefs = null;
                                         file.filesize = fileinfo.Length;
                                         file.filetype = fileinfo.Extension;
                                         file.guidname = "";
-                                        file.filelocalpath = param2;
+                                        file.filelocalpath = tempPath;
                                         file.originalpath = btr.PathName;
                                         list.Add(file);
                                     }
@@ -934,7 +934,7 @@ namespace GARSATO.CoDesign.lib
         /// <summary>
         /// 插入DWG文件，并缩放成0.05
         /// </summary>
-        public static ObjectId insertDwgFile(Database db, ObjectId objid, string blockName, string[] userid, Point3d insertPnt, Dictionary<string, string> paras, bool isHuiqian = false)
+        public static ObjectId insertDwgFile(Database db, ObjectId objid, string blockName, string[] userids, Point3d insertPnt, Dictionary<string, string> paras, bool isHuiqian = false)
         {
             ObjectId blockReferenceId = ObjectId.Null;
             using (Transaction tr = db.TransactionManager.StartTransaction()) //开启事务处理
@@ -943,7 +943,7 @@ namespace GARSATO.CoDesign.lib
                 // the original Y. For example, with a placeholder at (10,5) and a first image
                 // spanning X 10..18, the second image starts at (18,5).
                 Point3d inpoint = insertPnt;
-                foreach (var id in userid)
+                foreach (var id in userids)
                 {
                     DBObject obj = tr.GetObject(objid, OpenMode.ForWrite);
                     var signFilePath = downloadUserSign(id);
@@ -1112,8 +1112,8 @@ namespace GARSATO.CoDesign.lib
                 foreach (ObjectId id in btr)
                 {
                    
-                    DBObject oject = tr.GetObject(id, OpenMode.ForRead);
-                    if (oject is Entity)
+                    DBObject obj = tr.GetObject(id, OpenMode.ForRead);
+                    if (obj is Entity)
                     {
                         objIds.Add(id);
                     }

@@ -30,10 +30,10 @@ namespace GARSATO.CoDesign.lib
             string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             using (var db = new LiteDatabase(path + "\\ProjectData.db"))
             {
-                var groupscol = db.GetCollection<ProjectRecord>("SelectProjectRecords");
+                var col = db.GetCollection<ProjectRecord>("SelectProjectRecords");
                 // Newest selection first, the order GetLastedSelectProjectId and
                 // GetSelectedProjects rely on.
-                var list = groupscol.Query().OrderByDescending(d => d.SelectedDate).ToList();
+                var list = col.Query().OrderByDescending(d => d.SelectedDate).ToList();
                 return list;
             }
         }
@@ -114,8 +114,8 @@ namespace GARSATO.CoDesign.lib
             string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             using (var db = new LiteDatabase(path + "\\ProjectData.db"))
             {
-                var groupscol = db.GetCollection<ProjectRecord>("SelectProjectRecords");
-                var list = groupscol.Query().OrderByDescending(d => d.SelectedDate).ToList();
+                var col = db.GetCollection<ProjectRecord>("SelectProjectRecords");
+                var list = col.Query().OrderByDescending(d => d.SelectedDate).ToList();
                 if (list != null && list.Count > 0)
                 {
                     list.ForEach(r => 
