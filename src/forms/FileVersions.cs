@@ -105,7 +105,7 @@ namespace GARSATO.CoDesign.forms
             if (jo["state"].ToString() == "1")
             {
                 string ftppath = jo["detail"]["FilePath"].ToString();
-                string temp = Path.GetTempPath() + "GARSATO_Temps\\";
+                string temp = Path.GetTempPath() + config.TempFolderName + "\\";
                 if (!Directory.Exists(temp))
                 {
                     Directory.CreateDirectory(temp);

@@ -368,15 +368,15 @@ namespace GARSATO.CoDesign.lib
         {
             Dictionary<string, UploadFile> files = new Dictionary<string, UploadFile>();
 
-            if (!Directory.Exists(Path.GetTempPath() + "GARSATO_Temps"))
+            if (!Directory.Exists(Path.GetTempPath() + config.TempFolderName))
             {
-                Directory.CreateDirectory(Path.GetTempPath() + "GARSATO_Temps");
+                Directory.CreateDirectory(Path.GetTempPath() + config.TempFolderName);
             }
             foreach (KeyValuePair<string, bool> f in filequeue)
             {
                 FileInfo fileInfo = new FileInfo(f.Key);
 
-                string tempfileName = System.IO.Path.GetTempPath() + @"GARSATO_Temps\" + System.Guid.NewGuid().ToString() + fileInfo.Extension;
+                string tempfileName = System.IO.Path.GetTempPath() + config.TempFolderName + "\\" + System.Guid.NewGuid().ToString() + fileInfo.Extension;
                 // The upload works on the copy, so the original file may stay open in its editor.
                 // The extension is kept on the copy.
                 File.Copy(f.Key, tempfileName, true);

@@ -88,7 +88,7 @@ namespace GARSATO.CoDesign.lib
 
                     //save
 
-                    string temp = Path.GetTempPath() + "GARSATO_Temps\\";
+                    string temp = Path.GetTempPath() + config.TempFolderName + "\\";
                     if (!Directory.Exists(temp))
                     {
                         Directory.CreateDirectory(temp);
@@ -681,7 +681,7 @@ namespace GARSATO.CoDesign.lib
                                     // The referenced file is copied into the shared temp folder
                                     // under a GUID name. The original name and stored path are
                                     // kept in refname and originalpath.
-                                    var tempPath = Path.GetTempPath() + "GARSATO_Temps\\" + guid + fileinfo.Extension;
+                                    var tempPath = Path.GetTempPath() + config.TempFolderName + "\\" + guid + fileinfo.Extension;
                                     File.Copy(fileinfo.FullName, tempPath, true);
                                     FileInfo infoNew = new FileInfo(tempPath);
 
@@ -703,7 +703,7 @@ namespace GARSATO.CoDesign.lib
                                     if (fileinfo.Exists)
                                     {
                                         string guid = Guid.NewGuid().ToString();
-                                        var tempPath = Path.GetTempPath() + "GARSATO_Temps\\" + guid + fileinfo.Extension;
+                                        var tempPath = Path.GetTempPath() + config.TempFolderName + "\\" + guid + fileinfo.Extension;
                                         File.Copy(fileinfo.FullName, tempPath, true);
                                         FileInfo infoNew = new FileInfo(tempPath);
 
@@ -738,7 +738,7 @@ namespace GARSATO.CoDesign.lib
         /// <param name="savePath">批注文件保存至的路径</param>
         internal static void OpenDwgRemark(int fileid,int year,int fileversion,string savePath)
         {
-            string tempFolder = Path.GetTempPath() + "GARSATO_Temps\\";
+            string tempFolder = Path.GetTempPath() + config.TempFolderName + "\\";
             string LayerName = config.RemarkLayerName;
             Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.Open(savePath);
             Database db = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
