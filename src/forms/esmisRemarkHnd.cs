@@ -190,9 +190,8 @@ namespace GARSATO.CoDesign.forms
                     mleader.ContentType = ContentType.MTextContent;
 
                     mleader.MText = textContent;
-                    string splitword = text;
                     //在CAD的格式刷中 \H后面的数值是行距系数 
-                    textContent.Contents = "{{\\H" + lineheight + "x; " + splitword + "}\\A5;\n\r" + UserHelper.GetUserName() + "@" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "}";
+                    textContent.Contents = "{{\\H" + lineheight + "x; " + text + "}\\A5;\n\r" + UserHelper.GetUserName() + "@" + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "}";
                     textContent.Color = Autodesk.AutoCAD.Colors.Color.FromColor(selectColor);
                     // MText is assigned again after Contents and Color are set, so the leader
                     // holds the finished text and not the empty one given earlier.
@@ -300,7 +299,6 @@ namespace GARSATO.CoDesign.forms
             // A negative index happens when there is no item to paint, for example when the list
             // is empty. Only the background and the focus rectangle are drawn then.
             if (e.Index < 0) return;
-            ComboBox comboBox = (ComboBox)sender;
             if(e.Index == 0)
             {
             }

@@ -121,9 +121,7 @@ namespace GARSATO.CoDesign.lib
                 col.EnsureIndex(x => x.Id, true);
                 // Only the record with the latest MarkTime is returned, even when several match
                 // the path.
-                var record = col.Query().Where(r => r.LocalPath == currentFilename && (r.MarkUserId == userid || userid == "")).OrderByDescending(r => r.MarkTime).FirstOrDefault();
-
-                return record;
+                return col.Query().Where(r => r.LocalPath == currentFilename && (r.MarkUserId == userid || userid == "")).OrderByDescending(r => r.MarkTime).FirstOrDefault();
 
             }
         }
@@ -626,8 +624,7 @@ namespace GARSATO.CoDesign.lib
             dictionary.Add("fileId", fileid.ToString());
 
 
-            string res = apiClient.Post("/file/GetFileMainInfo", dictionary).Result;
-            return res;
+            return apiClient.Post("/file/GetFileMainInfo", dictionary).Result;
 
         }
 
@@ -687,8 +684,7 @@ namespace GARSATO.CoDesign.lib
             dictionary.Add("version", fileVersion.ToString());
             dictionary.Add("pathType", pathType.ToString());
 
-            string result = apiClient.Post("/File/FileVersionInfo", dictionary).Result;
-            return result;
+            return apiClient.Post("/File/FileVersionInfo", dictionary).Result;
         }
 
         /// <summary>
@@ -727,8 +723,7 @@ namespace GARSATO.CoDesign.lib
                         System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\UserData.db"))
             {
                 var col = db.GetCollection<FileCheckOutRecord>("CheckOutRecords", LiteDB.BsonAutoId.ObjectId);
-                var records = col.Query().Where(d => d.CheckOutUserId == userid && d.FileId == fileid).OrderByDescending(d => d.CheckOutTime).ToList();
-                return records;
+                return col.Query().Where(d => d.CheckOutUserId == userid && d.FileId == fileid).OrderByDescending(d => d.CheckOutTime).ToList();
             }
         }
 

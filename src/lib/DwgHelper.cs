@@ -52,9 +52,8 @@ namespace GARSATO.CoDesign.lib
                 PromptSelectionResult psr = ed.SelectAll(filter);
                 if (psr.Status == PromptStatus.OK)
                 {
-                    ObjectIdCollection acObjId2 = new ObjectIdCollection();
                     // The ids are reversed before cloning.
-                    acObjId2 = new ObjectIdCollection(psr.Value.GetObjectIds().Reverse().ToArray());
+                    ObjectIdCollection acObjId2 = new ObjectIdCollection(psr.Value.GetObjectIds().Reverse().ToArray());
            
                     ObjectIdCollection entids = new ObjectIdCollection();
                     foreach (ObjectId acObjIdTemp in acObjId2)
@@ -169,8 +168,7 @@ namespace GARSATO.CoDesign.lib
             var request = new RestRequest();
             var response = client.Get(request);
             // null when the request failed or the server answered an error page.
-            var content = response.IsSuccessful ? response.RawBytes : null;
-            return content;
+            return response.IsSuccessful ? response.RawBytes : null;
         }
 
 
@@ -412,7 +410,6 @@ namespace GARSATO.CoDesign.lib
                 signLayerName = config.SignLayerName;
             }
             FtpHelper ftp = new FtpHelper();
-            string guid = Guid.NewGuid().ToString();
 
             if (!Directory.Exists(temp))
             {
@@ -420,7 +417,7 @@ namespace GARSATO.CoDesign.lib
             }
             var TempFilePath = temp + "\\" + filename;
             ftp.Download(ftppath, TempFilePath);
-            Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.Open(TempFilePath, false) as Autodesk.AutoCAD.ApplicationServices.Document;
+            Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.Open(TempFilePath, false);
             Database db = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
             Editor ed = null;
             if (doc != null) ed = doc.Editor;
@@ -683,7 +680,6 @@ namespace GARSATO.CoDesign.lib
                                     // kept in refname and originalpath.
                                     var tempPath = Path.GetTempPath() + config.TempFolderName + "\\" + guid + fileinfo.Extension;
                                     File.Copy(fileinfo.FullName, tempPath, true);
-                                    FileInfo infoNew = new FileInfo(tempPath);
 
                                     UploadFile file = new UploadFile();
                                     file.refname = fileinfo.Name;
@@ -705,7 +701,6 @@ namespace GARSATO.CoDesign.lib
                                         string guid = Guid.NewGuid().ToString();
                                         var tempPath = Path.GetTempPath() + config.TempFolderName + "\\" + guid + fileinfo.Extension;
                                         File.Copy(fileinfo.FullName, tempPath, true);
-                                        FileInfo infoNew = new FileInfo(tempPath);
 
                                         UploadFile file = new UploadFile();
                                         file.refname = fileinfo.Name;
@@ -871,7 +866,6 @@ namespace GARSATO.CoDesign.lib
                 signLayerName = config.SignLayerName;
             }
             FtpHelper ftp = new FtpHelper();
-            string guid = Guid.NewGuid().ToString();
 
             if (!Directory.Exists(temp))
             {

@@ -43,8 +43,7 @@ namespace GARSATO.CoDesign.lib
             // All files, main and referenced, go flat into one folder per project, wbs and user;
             // local files with the same name overwrite each other there. Returns the count
             // FluentFTP reports as transferred.
-            int x = await client.UploadFilesAsync(files, string.Format("/{0}/{1}/{2}/", projectId, wbsId, userId), FtpRemoteExists.Overwrite, true, FtpVerify.None, FtpError.None, cts.Token, progress);
-            return x;
+            return await client.UploadFilesAsync(files, string.Format("/{0}/{1}/{2}/", projectId, wbsId, userId), FtpRemoteExists.Overwrite, true, FtpVerify.None, FtpError.None, cts.Token, progress);
         }
 
         /// <summary>
@@ -52,8 +51,7 @@ namespace GARSATO.CoDesign.lib
         /// </summary>
         internal async Task<int> Commit(string projectId, string wbsId, int fileId, string userId, Dictionary<string, UploadFile> files, System.Threading.CancellationTokenSource cts, Progress<FtpProgress> ftpProgress)
         {
-            var r = await Upload(projectId, wbsId, userId, files, cts, ftpProgress);
-            return r;
+            return await Upload(projectId, wbsId, userId, files, cts, ftpProgress);
         }
 
         /// <summary>
@@ -84,21 +82,19 @@ namespace GARSATO.CoDesign.lib
         {
             // Append keeps an existing partial local file and continues it rather than starting
             // again.
-            var r = await client.DownloadFileAsync(localpath, filepath, FtpLocalExists.Append, FtpVerify.None, progress, cts.Token);
-            return r;
+            return await client.DownloadFileAsync(localpath, filepath, FtpLocalExists.Append, FtpVerify.None, progress, cts.Token);
         }
 
         internal async Task<int> Download(List<string> files, string localpath, System.Threading.CancellationTokenSource cts, IProgress<FtpProgress> progress)
         {
             // Like the single-file overload, existing local files are resumed, and cancellation
             // goes through cts.Token.
-            var r = await client.DownloadFilesAsync(localpath, files, FtpLocalExists.Append, FtpVerify.None, FtpError.None, cts.Token, progress);
-            return r;
+            return await client.DownloadFilesAsync(localpath, files, FtpLocalExists.Append, FtpVerify.None, FtpError.None, cts.Token, progress);
         }
 
         internal async Task Download(List<string> files, string localpath, Action action)
         {
-            int r = await client.DownloadFilesAsync(localpath, files, FtpLocalExists.Append, FtpVerify.None, FtpError.None);
+            await client.DownloadFilesAsync(localpath, files, FtpLocalExists.Append, FtpVerify.None, FtpError.None);
             action?.Invoke();
         }
 

@@ -22,7 +22,7 @@ namespace GARSATO.CoDesign.lib
         public static void DownloadMenus(out string msg)
         {
             ApiHelper apihelper = new ApiHelper();
-            Dictionary<string, string> dict = new Dictionary<string, string>(); ;
+            Dictionary<string, string> dict = new Dictionary<string, string>();
            
             // .Result blocks the calling thread until the post completes; if called on the UI
             // thread it must not depend on that thread to finish.
@@ -250,7 +250,7 @@ namespace GARSATO.CoDesign.lib
             }
             paras.Add("FlowServer2", host);
             ApiHelper apihelper = new ApiHelper();
-            Dictionary<string, string> dict = new Dictionary<string, string>(); ;
+            Dictionary<string, string> dict = new Dictionary<string, string>();
             dict.Add("wbsid", data["parentid"].ToString());
             var result = apihelper.Post("/Project/GetWbsParas", dict).Result;
             JObject jsr = (JObject)JsonConvert.DeserializeObject(result);

@@ -33,8 +33,7 @@ namespace GARSATO.CoDesign.lib
                 var col = db.GetCollection<ProjectRecord>("SelectProjectRecords");
                 // Newest selection first, the order GetLastedSelectProjectId and
                 // GetSelectedProjects rely on.
-                var list = col.Query().OrderByDescending(d => d.SelectedDate).ToList();
-                return list;
+                return col.Query().OrderByDescending(d => d.SelectedDate).ToList();
             }
         }
 
@@ -74,8 +73,7 @@ namespace GARSATO.CoDesign.lib
                 var col = db.GetCollection<ProjectRecord>("SelectProjectRecords");
 
                 col.EnsureIndex(x => x.Id, true);
-                var md = col.Query().Where(r => r.ProjectId == projectid).FirstOrDefault();
-                return md;
+                return col.Query().Where(r => r.ProjectId == projectid).FirstOrDefault();
             }
         }
 

@@ -297,8 +297,7 @@ namespace GARSATO.CoDesign.lib
             var dict = new Dictionary<string, string>();
             dict.Add("projectId", projectId.ToString());
             // Result blocks the UI thread until the service answers.
-            var result = api.Post("/Project/GetProjectName", dict).Result;
-            return result;
+            return api.Post("/Project/GetProjectName", dict).Result;
         }
 
         private void workfolderWbsnode_Click(object sender, EventArgs e)
@@ -357,8 +356,7 @@ namespace GARSATO.CoDesign.lib
             dict.Add("wbsid", wbsid);
             dict.Add("pathType", config.PathType.ToString());
 
-            var result = api.Post("/Project/GetWbsnodePath", dict).Result;
-            return result;
+            return api.Post("/Project/GetWbsnodePath", dict).Result;
         }
 
         private void workfolderProject_Click(object sender, EventArgs e)
@@ -454,8 +452,7 @@ namespace GARSATO.CoDesign.lib
             var api = new ApiHelper();
             var dict = new Dictionary<string, string>();
             dict.Add("dirId", dirId.ToString());
-            var result = api.Post("/Project/DirDelete", dict).Result;
-            return result;
+            return api.Post("/Project/DirDelete", dict).Result;
         }
 
         internal static void GetProjectMaster(string projectId, string userId, ref bool isSuperManager, ref bool isProjectManager)
@@ -535,8 +532,7 @@ namespace GARSATO.CoDesign.lib
             var dict = new Dictionary<string, string>();
             dict.Add("fileId", fileId.ToString());
             dict.Add("fileversion", version.ToString());
-            var result = api.Post("/File/FileInfo", dict).Result;
-            return result;
+            return api.Post("/File/FileInfo", dict).Result;
         }
 
         private void Sort_Click(object sender, EventArgs e)
@@ -679,8 +675,7 @@ namespace GARSATO.CoDesign.lib
             var dict = new Dictionary<string, string>();
             dict.Add("dirId", dirId.ToString());
             dict.Add("pathType", config.PathType.ToString());
-            var result = api.Post("/Project/GetDirPath", dict).Result;
-            return result;
+            return api.Post("/Project/GetDirPath", dict).Result;
         }
 
         internal static string GetFormInfo(int formId)
@@ -688,8 +683,7 @@ namespace GARSATO.CoDesign.lib
             var api = new ApiHelper();
             var dict = new Dictionary<string, string>();
             dict.Add("formId", formId.ToString());
-            var result = api.Post("/Api/GetFormInfo", dict).Result;
-            return result;
+            return api.Post("/Api/GetFormInfo", dict).Result;
         }
 
         #region Dir
@@ -966,8 +960,7 @@ namespace GARSATO.CoDesign.lib
             dict.Add("wbsid", wbsid.ToString());
             dict.Add("secfolderid", secfolderid.ToString());
             dict.Add("pathType", pathType.ToString());
-            var result = api.Post("/project/GetSecFolderPath", dict).Result;
-            return result;
+            return api.Post("/project/GetSecFolderPath", dict).Result;
         }
 
         private void RefreshSecfolder_Click(object sender, EventArgs e)
@@ -1111,7 +1104,6 @@ namespace GARSATO.CoDesign.lib
 
         private void FileOpen_Click(object sender, EventArgs e)
         {
-            config config = config.Instance();
             var mi = sender as MenuItem;
             var dict_ = mi.Tag as Dictionary<string, object>;
             int id = Convert.ToInt32(dict_["id"]);
@@ -1131,7 +1123,6 @@ namespace GARSATO.CoDesign.lib
 
         private void FileDownload_Click(object sender, EventArgs e)
         {
-            config config = config.Instance();
             var mi = sender as MenuItem;
             var dict_ = mi.Tag as Dictionary<string, object>;
             int id = Convert.ToInt32(dict_["id"]);
