@@ -219,10 +219,10 @@ namespace GARSATO.CoDesign.lib
             var paras = _GetUrlParas(data);
             newurl = regex.Replace(url, match =>
                                           {
-                                              string p1 = match.Groups["para"].Value;
-                                              if (paras.ContainsKey(p1))
+                                              string para = match.Groups["para"].Value;
+                                              if (paras.ContainsKey(para))
                                               {
-                                                  return paras[p1];
+                                                  return paras[para];
                                               }
                                               else
                                               {
