@@ -1070,13 +1070,11 @@ namespace GARSATO.CoDesign.lib
                     Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
                     // The active document's database is only read here; the document keeps it.
                     Database db = doc.Database;
+                    ObjectIdCollection objIds = GetDbModelSpaceEntities(db);
+                    if (objIds.Count > 0) //判断图元数量
                     {
-                        ObjectIdCollection objIds = GetDbModelSpaceEntities(db);
-                        if (objIds.Count > 0) //判断图元数量
-                        {
-                            IdMapping id = new IdMapping();
-                            db.WblockCloneObjects(objIds, destDb.CurrentSpaceId, id, DuplicateRecordCloning.Ignore, false);
-                        }
+                        IdMapping id = new IdMapping();
+                        db.WblockCloneObjects(objIds, destDb.CurrentSpaceId, id, DuplicateRecordCloning.Ignore, false);
                     }
                     tr.Commit();
 
